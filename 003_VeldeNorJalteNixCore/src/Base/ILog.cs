@@ -1,0 +1,7 @@
+namespace VeldeNor.JalteNix.Core.Base
+{
+    public interface ILog
+    {
+        void SetLog(string Message);
+    }
+}

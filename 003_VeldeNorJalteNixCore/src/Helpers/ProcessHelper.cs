@@ -1,0 +1,65 @@
+using Common.Common.Extensions;
+using Common.Common.Generics;
+using VeldeNor.Common.Helpers;
+using VeldeNor.JalteNix.Core.Constants;
+using VeldeNor.JalteNix.Core.Enums;
+using VeldeNor.JalteNix.Core.Items;
+using VeldeNor.E2PUI.Extentions;
+using System;
+using System.Diagnostics;
+using System.Linq;
+
+namespace VeldeNor.JalteNix.Core.Helpers
+{
+    public class ProcessHelper : Singleton<ProcessHelper>
+    {
+        public bool CheckProcess(AppInfoItem appInfoItem)
+        {
+            if (appInfoItem != null && appInfoItem.ProcessNameList != null && appInfoItem.ProcessNameList.Any())
+            {
+               
+                var processes = Process.GetProcesses();
+                if (appInfoItem.ProcessNameList.Any(y => processes.Any(x => x.ProcessName.ToLowerEng() == y.ToLowerEng())))
+                {
+                    switch (appInfoItem.ProcessConflictProcessType)
+                    {
+                        case ProcessConflictProcessTypeEnum.Kill:
+                            foreach (var process in processes)
+                            {
+                                if (appInfoItem.ProcessNameList.Any(y => y.ToLowerEng() == process.ProcessName.ToLowerEng()))
+                                {
+                                    process.Kill();
+                                }
+                            }
+                            break;
+                        case ProcessConflictProcessTypeEnum.Confirm:
+                            var proc = new Process
+                            {
+                                StartInfo = new ProcessStartInfo
+                                {
+                                    FileName = CoreConstant.UIToolName,
+                                    Arguments = string.Format("{0} \"{1}\"", Convert.ToInt32(ProcessConflictProcessTypeEnum.Confirm), JsonHelper.SerializeAppInfo(appInfoItem).Replace("\"", "\\\"")),
+                                }
+                            };
+                            proc.Start();
+                            proc.WaitForExit();
+                            return proc.ExitCode == 200;
+                    }
+                }
+            }
+            return true;
+        }
+
+        //VeldeNor.E2PUI.exe process öldürülmeli
+        public void E2PUIKill()
+        {
+            foreach (var process in Process.GetProcesses())
+            {
+                if (process.ProcessName.ToLowerEng() == CoreConstant.UIToolNameWithoutExtention.ToLowerEng())
+                {
+                    process.Kill();
+                }
+            }
+        }
+    }
+}
