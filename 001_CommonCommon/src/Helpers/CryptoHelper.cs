@@ -1,5 +1,4 @@
 using Common.Common.Generics;
-using Common.Common.Resources;
 using System;
 using System.IO;
 using System.Security.Cryptography;

@@ -14,7 +14,7 @@ namespace Common.Common.Helpers
         /// </summary>
         /// <param name="cmd"></param>
         /// <returns></returns>
-        public (bool isSucceed, int exitCode, string message) RunDosCommand(string cmd)
+        public (bool isPassed, int exitCode, string errorMessage) RunDosCommand(string cmd)
         {
             try
             {
@@ -45,6 +45,31 @@ namespace Common.Common.Helpers
             catch (Exception ex)
             {
                 return (false, 0, ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Runs the program in the working directory and waits for it: whether it ran, its exit
+        /// code and its output, or the error that stopped it.
+        /// </summary>
+        public (bool isSucceed, int exitCode, string message) ProcessFile(string workingDirectory, string fileName, string arguments)
+        {
+            try
+            {
+                var process = Process.Start(new ProcessStartInfo(fileName, arguments)
+                {
+                    WorkingDirectory = workingDirectory,
+                    RedirectStandardOutput = true,
+                    UseShellExecute = false,
+                    CreateNoWindow = true
+                });
+                string message = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (true, process.ExitCode, message);
+            }
+            catch (Exception ex)
+            {
+                return (false, -1, ex.Message);
             }
         }
 

@@ -1,0 +1,8 @@
+namespace Common.Common.Enumerations
+{
+    public enum CacheDurationEnum
+    {
+        /// <summary>Until midnight.</summary>
+        Today
+    }
+}

@@ -1,0 +1,6 @@
+namespace Common.Common.Items.Logo
+{
+    public class LogoItem
+    {
+    }
+}
