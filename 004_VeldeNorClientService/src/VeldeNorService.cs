@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using Common.Common.Enumerations;
 using Common.Common.Generics;
+using Common.Common.Models;
 using VeldeNor.Common.Base;
 using VeldeNor.Common.Business;
 using VeldeNor.Common.Enums;
@@ -227,7 +228,7 @@ namespace VeldeNor.Client.Service
                                 hourAt = 12;
                             }
 
-                            if (DateTime.Now.NthDayOf(index, dayAt).DayOfWeek == dayAt
+                            if (DateTime.Now.NthDayOf(index, dayAt).Date == DateTime.Now.Date
                                 && DateTime.Now.DayOfWeek == dayAt && DateTime.Now.Hour == hourAt
                                 && DateTime.Now.Minute == minuteAt && !this.flags.Contains(flagKeyTime))
                             {
