@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.ServiceProcess;
+using Common.Common.Generics;
+using VeldeNor.Common.Helpers;
+
+namespace VeldeNor.Client.SelfUpdate.Base
+{
+    public class SelfUpdateBusiness
+    {
+        private readonly SelfUpdateSettings settings;
+
+        public SelfUpdateBusiness(SelfUpdateSettings settings)
+        {
+            this.settings = settings;
+        }
+
+        /// <summary>
+        /// Whether another process of this program is running.
+        /// </summary>
+        public bool IsRunning()
+        {
+            var current = Process.GetCurrentProcess();
+            return Process.GetProcessesByName(current.ProcessName).Any(x => x.Id != current.Id);
+        }
+
+        /// <summary>
+        /// The service's controller, with its status refreshed when isRefresh is set, or null when
+        /// there is no such service or no service manager to ask.
+        /// </summary>
+        public ServiceController GetServiceByName(string serviceName, bool isRefresh)
+        {
+            try
+            {
+                var service = ServiceController.GetServices().FirstOrDefault(x => x.ServiceName == serviceName);
+                if (isRefresh)
+                    service?.Refresh();
+                return service;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Starts the downloaded setup silently.
+        /// </summary>
+        public void Install(string setupFile)
+        {
+            Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Run, "Setup is starting " + setupFile, "SelfUpdate", null, LogSeverityEnum.Info);
+            Process.Start(new ProcessStartInfo(setupFile, "/quiet") { UseShellExecute = false });
+        }
+    }
+}
