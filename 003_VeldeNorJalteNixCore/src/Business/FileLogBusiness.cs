@@ -13,7 +13,7 @@ namespace VeldeNor.JalteNix.Core.Business
         }
         public void SetLog(string message)
         { 
-            Singleton<LogHelper>.Instance.ToCMLog(LogHelper.CMTraceLogTypeEnum.JalteNix, message, "DT Tool", LogHelper.LogSeverityEnum.Information);
+            Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.JalteNix, message, "DT Tool", null, LogSeverityEnum.Info);
         }
     }
 }

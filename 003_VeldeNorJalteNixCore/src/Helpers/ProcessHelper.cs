@@ -4,7 +4,7 @@ using VeldeNor.Common.Helpers;
 using VeldeNor.JalteNix.Core.Constants;
 using VeldeNor.JalteNix.Core.Enums;
 using VeldeNor.JalteNix.Core.Items;
-using VeldeNor.E2PUI.Extentions;
+using Common.Common.Helpers;
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -38,7 +38,7 @@ namespace VeldeNor.JalteNix.Core.Helpers
                                 StartInfo = new ProcessStartInfo
                                 {
                                     FileName = CoreConstant.UIToolName,
-                                    Arguments = string.Format("{0} \"{1}\"", Convert.ToInt32(ProcessConflictProcessTypeEnum.Confirm), JsonHelper.SerializeAppInfo(appInfoItem).Replace("\"", "\\\"")),
+                                    Arguments = string.Format("{0} \"{1}\"", Convert.ToInt32(ProcessConflictProcessTypeEnum.Confirm), Singleton<JsonHelper>.Instance.SerializeObject(appInfoItem).Replace("\"", "\\\"")),
                                 }
                             };
                             proc.Start();

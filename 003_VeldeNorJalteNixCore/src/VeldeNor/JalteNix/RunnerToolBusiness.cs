@@ -13,7 +13,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using VeldeNor.E2PUI.Extentions;
 using VeldeNor.JalteNix.Core.Helpers;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -52,7 +51,7 @@ namespace VeldeNor.JalteNix
                 return 0;
             }
             var parameters = new AppInfoItem();
-            parameters = JsonHelper.DeserializeAppInfo(content);
+            parameters = Singleton<JsonHelper>.Instance.DeserizalizeObject<AppInfoItem>(content);
 
             //İşleme başlamadan önce kontrol gerçekleştiriliyor
             Singleton<ProcessHelper>.Instance.CheckProcess(parameters);
