@@ -35,9 +35,10 @@ namespace Common.Common.Helpers
                 };
 
                 process.Start();
-                // Output is read to the end before ExitCode is used, which waits for the process
-                // to finish and avoids a full-pipe deadlock.
+                // Output is read to the end before waiting for the process to finish, which
+                // avoids a full-pipe deadlock; ExitCode needs the process to have exited.
                 string message = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
 
                 // The captured output is not returned; the message is empty on success.
                 return (true, process.ExitCode, "");
