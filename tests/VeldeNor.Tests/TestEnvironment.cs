@@ -52,7 +52,18 @@ namespace VeldeNor.Tests
             File.Copy(Path.Combine(InstallDir, "VeldeNorSetup.exe"), Path.Combine(VendorFolder, "VeldeNorSetup.exe"), true);
             var process = Start("mono", $"VendorServer.exe {VendorPort} \"{VendorFolder}\"");
             AppDomain.CurrentDomain.ProcessExit += (s, e) => process.Kill();
-            WaitFor(() => new TcpClient().ConnectAsync("127.0.0.1", VendorPort).Wait(1000));
+            WaitFor(() =>
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", VendorPort).Close();
+                    return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            });
             return process;
         }
 

@@ -1,0 +1,147 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Common.Common.Generics;
+using Common.Common.Helpers;
+using Common.Common.Models;
+using Common.Common.Enumerations;
+using VeldeNor.Client.Service;
+using VeldeNor.Common.Base;
+using VeldeNor.Common.Enums;
+using VeldeNor.Common.Helpers;
+using Xunit;
+
+namespace VeldeNor.Tests
+{
+    public class ServiceTests
+    {
+        private static readonly MethodInfo OnElapsedTime = typeof(VeldeNorService).GetMethod("OnElapsedTime", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly MethodInfo PublishCatalog = typeof(VeldeNorService).GetMethod("PublishCatalog", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private static string IntuneLog => TestEnvironment.Log(CMTraceLogTypeEnum.Intune);
+
+        /// <summary>A schedule time (Hour 1-12 with AMPM) for the given time's hour and minute.</summary>
+        private static ScheduleTimeSettings At(DateTime time, string day = null, string index = null)
+        {
+            var hour = time.Hour % 12 == 0 && time.Hour > 0 ? 12 : time.Hour % 12;
+            return new ScheduleTimeSettings { Hour = hour.ToString(), Minute = time.Minute.ToString(), AMPM = time.Hour >= 12 ? "PM" : "AM", Day = day, Index = index };
+        }
+
+        private static DateTime NowWithinMinute()
+        {
+            if (DateTime.Now.Second > 50)
+                Thread.Sleep((61 - DateTime.Now.Second) * 1000);
+            return DateTime.Now;
+        }
+
+        [Fact]
+        public void S1_StartAndStopUnderMonoService()
+        {
+            TestEnvironment.ResetSettings();
+            Directory.Delete(Path.Combine(TestEnvironment.InstallDir, "Settings"), true);
+            var lockFile = Path.Combine(TestEnvironment.InstallDir, "service.lock");
+            File.Delete(lockFile);
+            TestEnvironment.Start("mono-service", $"-l:\"{lockFile}\" VeldeNor.Client.Service.exe").WaitForExit();
+            TestEnvironment.WaitFor(() => IntuneLog.Contains("Service is started"));
+            Assert.Equal("-", Singleton<ClientSettingsHelper>.Instance.GetLastInfoSettings().Item1.SheduleLast.LastSynchronizationStatus);
+            Assert.Equal(ScheduleTypeEnum.Daily, Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1.ScheduleSettings.ScheduleType);
+            TestEnvironment.Output("kill", File.ReadAllText(lockFile).Trim());
+            TestEnvironment.WaitFor(() => IntuneLog.Contains("Service is stopped"));
+        }
+
+        [Theory]
+        [InlineData(ScheduleTypeEnum.Daily)]
+        [InlineData(ScheduleTypeEnum.Weekly)]
+        [InlineData(ScheduleTypeEnum.At)]
+        [InlineData(ScheduleTypeEnum.Monthly)]
+        [InlineData(ScheduleTypeEnum.Hourly)]
+        public void S2_DueScheduleRunsOncePerMinuteAndResetsTheCacheFlags(ScheduleTypeEnum type)
+        {
+            var now = NowWithinMinute();
+            var week = ((DayAtMonthEnum)((now.Day - 1) / 7 + 1)).ToString();
+            TestEnvironment.ResetSettings(s =>
+            {
+                s.ScheduleSettings.ScheduleType = type;
+                s.ScheduleSettings.DailySettings = At(now);
+                s.ScheduleSettings.WeeklySettings = At(now, now.DayOfWeek.ToString());
+                s.ScheduleSettings.AtSettings = At(now, now.DayOfWeek.ToString(), week);
+                s.ScheduleSettings.MonthlySettings = At(now, null, now.Day.ToString());
+                s.ScheduleSettings.HourlySettings = new ScheduleTimeSettings { Hour = "0" };
+            });
+            new CachedItem<bool>("IsRunUpdatePublish", true, CacheDurationEnum.Today);
+            var service = new VeldeNorService();
+            OnElapsedTime.Invoke(service, new object[] { null, null });
+            TestEnvironment.WaitFor(() => IntuneLog.Contains("Catalog  Download Completed"));
+            TestEnvironment.WaitFor(() => !CacheHelper.Get<bool>("IsRunUpdatePublish"));
+            Assert.True(CacheHelper.HasKey("IsRunApplicationPublish"));
+            OnElapsedTime.Invoke(service, new object[] { null, null });
+            Thread.Sleep(1000);
+            Assert.Equal(1, TestEnvironment.Count(IntuneLog, $"{type} schedule executed"));
+            Assert.Equal(1, TestEnvironment.Count(IntuneLog, "Catalog publishing has been started"));
+        }
+
+        [Fact]
+        public void S2_ScheduleNotDueDisabledOrWithABadDayDoesNotRun()
+        {
+            var now = NowWithinMinute();
+            var otherWeek = ((DayAtMonthEnum)((now.Day - 1) / 7 % 4 + 2)).ToString();
+            var cases = new (Action<ScheduleSettings> change, string logged)[]
+            {
+                (s => { s.ScheduleType = ScheduleTypeEnum.At; s.AtSettings = At(now, now.DayOfWeek.ToString(), otherWeek); }, null),
+                (s => s.DailySettings = At(now.AddHours(1)), null),
+                (s => { s.DisableSchedule = true; s.DailySettings = At(now); }, "Schedule disabled on settings"),
+                (s => { s.ScheduleType = ScheduleTypeEnum.Weekly; s.WeeklySettings = At(now, "Funday"); }, "Exception:Requested value 'Funday' was not found.")
+            };
+            foreach (var (change, logged) in cases)
+            {
+                TestEnvironment.ResetSettings(s => change(s.ScheduleSettings));
+                OnElapsedTime.Invoke(new VeldeNorService(), new object[] { null, null });
+                Assert.DoesNotContain("schedule executed", IntuneLog);
+                Assert.Contains(logged ?? "", IntuneLog);
+            }
+        }
+
+        [Fact]
+        public async Task S3_RefusedLicenceRunsOnlyTheCatalogDownload()
+        {
+            var settings = TestEnvironment.ResetSettings();
+            var wsusLog = Path.Combine(TestEnvironment.VendorFolder, "published-wsus.log");
+            File.Delete(wsusLog);
+            Assert.True(await (Task<bool>)PublishCatalog.Invoke(new VeldeNorService(), new object[] { null }));
+            Assert.Equal(File.ReadAllText(Path.Combine(TestEnvironment.VendorFolder, "catalog.json")), File.ReadAllText(Path.Combine(settings.GeneralSettings.PathSettings.DownloadPath, "catalog.json")));
+            Assert.Contains("Catalog  Download Completed", IntuneLog);
+            Assert.DoesNotContain("Publishing Started", IntuneLog);
+            Assert.False(File.Exists(wsusLog));
+        }
+
+        [Fact]
+        public async Task S3_DownloadPastThePerProcessTimeoutIsLoggedAsStopped()
+        {
+            var port = TestEnvironment.FreePort();
+            var requests = 0;
+            var server = TestEnvironment.StartHttpServer(port, context =>
+            {
+                if (Interlocked.Increment(ref requests) > 1)
+                    Thread.Sleep(4000);
+                context.Response.OutputStream.Write(new byte[] { 91, 93 }, 0, 2);
+            });
+            try
+            {
+                TestEnvironment.ResetSettings(s =>
+                {
+                    s.UrlSettings.CatalogUrl = $"http://127.0.0.1:{port}/catalog.json";
+                    s.ScheduleSettings.GetPerProcessTimeOutSecond = 1;
+                });
+                await (Task<bool>)PublishCatalog.Invoke(new VeldeNorService(), new object[] { null });
+                Assert.Contains("DownloadCatalog stopped.", IntuneLog);
+                Assert.Contains("Catalog  Download Completed", IntuneLog);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+    }
+}
