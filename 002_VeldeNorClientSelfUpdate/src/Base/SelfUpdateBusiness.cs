@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceProcess;
 using Common.Common.Generics;
 using VeldeNor.Common.Helpers;
@@ -17,12 +19,21 @@ namespace VeldeNor.Client.SelfUpdate.Base
         }
 
         /// <summary>
-        /// Whether another process of this program is running.
+        /// Whether another process of this program is running. Under Mono another program's process
+        /// is named after the runtime (mono-sgen), so there its command line tells which program it runs.
         /// </summary>
         public bool IsRunning()
         {
             var current = Process.GetCurrentProcess();
-            return Process.GetProcessesByName(current.ProcessName).Any(x => x.Id != current.Id);
+            var program = Path.GetFileName(Assembly.GetEntryAssembly().Location);
+            return Process.GetProcessesByName(current.ProcessName).Concat(Process.GetProcessesByName("mono-sgen"))
+                .Any(x => x.Id != current.Id && (x.ProcessName == current.ProcessName || RunsProgram(x.Id, program)));
+        }
+
+        private static bool RunsProgram(int processId, string program)
+        {
+            var commandLine = $"/proc/{processId}/cmdline";
+            return File.Exists(commandLine) && File.ReadAllText(commandLine).Split('\0').Any(x => Path.GetFileName(x) == program);
         }
 
         /// <summary>
