@@ -23,6 +23,7 @@ using Xunit;
 
 namespace VeldeNor.Tests
 {
+    [Collection("Programs")]
     public class CommonCommonTests
     {
         private static readonly string Work = Path.Combine(TestEnvironment.InstallDir, "work");

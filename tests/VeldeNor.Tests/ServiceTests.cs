@@ -15,6 +15,7 @@ using Xunit;
 
 namespace VeldeNor.Tests
 {
+    [Collection("Programs")]
     public class ServiceTests
     {
         private static readonly MethodInfo OnElapsedTime = typeof(VeldeNorService).GetMethod("OnElapsedTime", BindingFlags.Instance | BindingFlags.NonPublic);

@@ -18,6 +18,18 @@ using Xunit;
 namespace VeldeNor.Tests
 {
     /// <summary>
+    /// Every test class is in this collection, whose end stops the vendor server stand-in.
+    /// </summary>
+    [CollectionDefinition("Programs")]
+    public class ProgramsCollection : ICollectionFixture<ProgramsCollection>, IDisposable
+    {
+        public void Dispose()
+        {
+            TestEnvironment.StopVendorServer();
+        }
+    }
+
+    /// <summary>
     /// The install folder of the tests, the vendor server stand-in, and helpers to run and watch the programs.
     /// </summary>
     public static class TestEnvironment
@@ -45,13 +57,19 @@ namespace VeldeNor.Tests
             return $"http://127.0.0.1:{VendorPort}/{path}";
         }
 
+        public static void StopVendorServer()
+        {
+            if (vendorServer.IsValueCreated && !vendorServer.Value.HasExited)
+                vendorServer.Value.Kill();
+        }
+
         private static Process StartVendorServer()
         {
             Directory.CreateDirectory(VendorFolder);
             File.Copy(Path.Combine(InstallDir, "..", "..", "..", "..", "stubs", "VendorServer", "www", "catalog.json"), Path.Combine(VendorFolder, "catalog.json"), true);
             File.Copy(Path.Combine(InstallDir, "VeldeNorSetup.exe"), Path.Combine(VendorFolder, "VeldeNorSetup.exe"), true);
-            var process = Start("mono", $"VendorServer.exe {VendorPort} \"{VendorFolder}\"");
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => process.Kill();
+            var process = Process.Start(new ProcessStartInfo("mono", $"VendorServer.exe {VendorPort} \"{VendorFolder}\"") { WorkingDirectory = InstallDir, UseShellExecute = false, RedirectStandardOutput = true });
+            process.BeginOutputReadLine();
             WaitFor(() =>
             {
                 try

@@ -1,0 +1,99 @@
+using System.Diagnostics;
+using System.IO;
+using Common.Common.Generics;
+using Common.Common.Helpers;
+using VeldeNor.Client.SelfUpdate.Base;
+using VeldeNor.Common.Helpers;
+using Xunit;
+
+namespace VeldeNor.Tests
+{
+    /// <summary>
+    /// The self-updater run as its users run it, `mono VeldeNor.Client.SelfUpdate.exe [/i]`, under Xvfb.
+    /// </summary>
+    [Collection("Programs")]
+    public class SelfUpdateTests
+    {
+        private static readonly string SettingsFile = Path.Combine(TestEnvironment.InstallDir, "Settings", "SelfUpdateSettings.json");
+
+        private static string RunLog => TestEnvironment.Log(CMTraceLogTypeEnum.Run);
+
+        private static Process StartUpdater(string arguments = "")
+        {
+            return TestEnvironment.Start("mono", "VeldeNor.Client.SelfUpdate.exe " + arguments);
+        }
+
+        /// <summary>Settings whose setup download is version 1.0.0.0 at the vendor server stand-in.</summary>
+        private static void WriteSelfUpdateSettings()
+        {
+            var settings = new SelfUpdateSettings { ClientDownloadUrl = TestEnvironment.VendorUrl("files/VeldeNorSetup.exe"), ProductServiceName = "TestService" };
+            Singleton<FileHelper>.Instance.WriteToFile(SettingsFile, Singleton<JsonHelper>.Instance.SerializeObject(settings));
+        }
+
+        [Fact]
+        public void U1_FirstStartWritesTheSettingsAndASecondInstanceClosesItself()
+        {
+            TestEnvironment.ResetSettings();
+            var first = StartUpdater();
+            try
+            {
+                TestEnvironment.WaitFor(() => File.Exists(SettingsFile) && RunLog.Contains("SelfUpdateSetting.json file created"));
+                Assert.Equal("WelveTra", Singleton<JsonHelper>.Instance.DeserizalizeObject<SelfUpdateSettings>(File.ReadAllText(SettingsFile)).ProductServiceName);
+                var second = StartUpdater();
+                Assert.True(second.WaitForExit(30000));
+                Assert.Contains("Duplicate instance running, current was closed", RunLog);
+                Assert.False(first.HasExited);
+            }
+            finally
+            {
+                first.Kill();
+            }
+        }
+
+        [Fact]
+        public void U2_MatchingSetupIsDownloadedAndRun()
+        {
+            TestEnvironment.ResetSettings();
+            WriteSelfUpdateSettings();
+            File.Delete(Path.Combine(TestEnvironment.VendorFolder, "VeldeNorSetup2.exe"));
+            var updater = StartUpdater("/i");
+            try
+            {
+                var marker = Path.Combine(TestEnvironment.InstallDir, "Download", "VeldeNorSetup.exe.installed");
+                TestEnvironment.WaitFor(() => File.Exists(marker));
+                Assert.Equal("1.0.0.0", File.ReadAllText(marker));
+                Assert.Contains("TestService not found", RunLog);
+                Assert.Contains("100.00% completed", TestEnvironment.Output("xdotool", "search --onlyvisible --name completed getwindowname %@"));
+                Assert.DoesNotContain("version mismatch", RunLog);
+            }
+            finally
+            {
+                updater.Kill();
+            }
+        }
+
+        [Fact]
+        public void U2_MismatchTurnsAutoSelfUpdateOffAndExits()
+        {
+            TestEnvironment.ResetSettings(s => s.GeneralSettings.UpdateSettings.isAutoSelfUpdate = true);
+            WriteSelfUpdateSettings();
+            var newer = Path.Combine(TestEnvironment.VendorFolder, "VeldeNorSetup2.exe");
+            File.Copy(Path.Combine(TestEnvironment.InstallDir, "VeldeNorSetup2.exe"), newer, true);
+            var updater = StartUpdater();
+            try
+            {
+                TestEnvironment.WaitFor(() => RunLog.Contains("Download File Version : 1.0.0.0 Latest File Version : 2.0.0.0"));
+                Assert.False(Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1.GeneralSettings.UpdateSettings.isAutoSelfUpdate);
+                Assert.False(File.Exists(Path.Combine(TestEnvironment.InstallDir, "Download", "VeldeNorSetup.exe.installed")));
+                TestEnvironment.PressEnter("^OK$");
+                Assert.True(updater.WaitForExit(30000));
+            }
+            finally
+            {
+                File.Delete(newer);
+                if (!updater.HasExited)
+                    updater.Kill();
+            }
+        }
+    }
+}
