@@ -205,7 +205,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C8_EmailHelperAgainstLoopbackSmtp()
+        public async Task C8_EmailHelperAgainstLoopbackSmtp()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -244,7 +244,7 @@ namespace VeldeNor.Tests
             listener.Stop();
             Assert.True(result.IsOk, result.Message);
             Assert.Equal("E-Mail has been sent successfully", result.Message);
-            var dialog = received.Result;
+            var dialog = await received;
             Assert.Contains("RCPT TO:<b@example.org>", dialog);
             Assert.Contains("Subject: Catalog", dialog);
             Assert.Equal("ToUser can not be empty!", Singleton<EmailHelper>.Instance.SendEmail(new EmailItem()).Message);
