@@ -153,8 +153,7 @@ namespace VeldeNor.Tests
             }
             finally
             {
-                if (!app.HasExited)
-                    app.Kill();
+                TestEnvironment.Stop(app);
             }
         }
 
@@ -192,8 +191,7 @@ namespace VeldeNor.Tests
             }
             finally
             {
-                if (!app.HasExited)
-                    app.Kill();
+                TestEnvironment.Stop(app);
             }
         }
     }

@@ -35,18 +35,21 @@ namespace VeldeNor.Tests
         {
             TestEnvironment.ResetSettings();
             var first = StartUpdater();
+            Process second = null;
             try
             {
                 TestEnvironment.WaitFor(() => File.Exists(SettingsFile) && RunLog.Contains("SelfUpdateSetting.json file created"));
                 Assert.Equal("WelveTra", Singleton<JsonHelper>.Instance.DeserizalizeObject<SelfUpdateSettings>(File.ReadAllText(SettingsFile)).ProductServiceName);
-                var second = StartUpdater();
+                second = StartUpdater();
                 Assert.True(second.WaitForExit(30000));
                 Assert.Contains("Duplicate instance running, current was closed", RunLog);
                 Assert.False(first.HasExited);
             }
             finally
             {
-                first.Kill();
+                TestEnvironment.Stop(first);
+                if (second != null)
+                    TestEnvironment.Stop(second);
             }
         }
 
@@ -68,7 +71,7 @@ namespace VeldeNor.Tests
             }
             finally
             {
-                updater.Kill();
+                TestEnvironment.Stop(updater);
             }
         }
 
@@ -91,8 +94,7 @@ namespace VeldeNor.Tests
             finally
             {
                 File.Delete(newer);
-                if (!updater.HasExited)
-                    updater.Kill();
+                TestEnvironment.Stop(updater);
             }
         }
     }

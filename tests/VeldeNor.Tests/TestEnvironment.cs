@@ -59,8 +59,8 @@ namespace VeldeNor.Tests
 
         public static void StopVendorServer()
         {
-            if (vendorServer.IsValueCreated && !vendorServer.Value.HasExited)
-                vendorServer.Value.Kill();
+            if (vendorServer.IsValueCreated)
+                Stop(vendorServer.Value);
         }
 
         private static Process StartVendorServer()
@@ -144,6 +144,14 @@ namespace VeldeNor.Tests
             WaitFor(() => (window = Output("xdotool", $"search --onlyvisible --name \"{name}\"").Split('\n').FirstOrDefault(x => x.Trim().Length > 0)) != null);
             Thread.Sleep(500);
             Output("xdotool", $"key --window {window.Trim()} Return");
+        }
+
+        /// <summary>Ends the process, if it still runs, and waits until it is gone.</summary>
+        public static void Stop(Process process)
+        {
+            if (!process.HasExited)
+                process.Kill();
+            process.WaitForExit();
         }
 
         public static string Output(string fileName, string arguments)
