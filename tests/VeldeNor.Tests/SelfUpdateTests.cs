@@ -41,7 +41,7 @@ namespace VeldeNor.Tests
                 TestEnvironment.WaitFor(() => File.Exists(SettingsFile) && RunLog.Contains("SelfUpdateSetting.json file created"));
                 Assert.Equal("WelveTra", Singleton<JsonHelper>.Instance.DeserizalizeObject<SelfUpdateSettings>(File.ReadAllText(SettingsFile)).ProductServiceName);
                 second = StartUpdater();
-                Assert.True(second.WaitForExit(30000));
+                Assert.True(second.WaitForExit(30000), RunLog);
                 Assert.Contains("Duplicate instance running, current was closed", RunLog);
                 Assert.False(first.HasExited);
             }
