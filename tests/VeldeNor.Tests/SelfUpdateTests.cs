@@ -40,6 +40,8 @@ namespace VeldeNor.Tests
             {
                 TestEnvironment.WaitFor(() => File.Exists(SettingsFile) && RunLog.Contains("SelfUpdateSetting.json file created"));
                 Assert.Equal("WelveTra", Singleton<JsonHelper>.Instance.DeserizalizeObject<SelfUpdateSettings>(File.ReadAllText(SettingsFile)).ProductServiceName);
+                // The window shows once the first instance is past its own duplicate check.
+                TestEnvironment.WaitFor(() => TestEnvironment.Output("xdotool", "search --onlyvisible --name \"^Self Update$\"").Trim().Length > 0);
                 second = StartUpdater();
                 Assert.True(second.WaitForExit(30000), RunLog);
                 Assert.Contains("Duplicate instance running, current was closed", RunLog);

@@ -23,6 +23,20 @@ namespace VeldeNor.Tests
 
         private static string IntuneLog => TestEnvironment.Log(CMTraceLogTypeEnum.Intune);
 
+        /// <summary>
+        /// A tick of the service's timer, on a thread-pool thread as System.Timers.Timer raises it: the
+        /// publishing run blocks on the licence call, which a test thread's synchronization context could hold up.
+        /// </summary>
+        private static void Tick(VeldeNorService service)
+        {
+            Task.Run(() => OnElapsedTime.Invoke(service, new object[] { null, null })).Wait();
+        }
+
+        private static Task<bool> Publish()
+        {
+            return Task.Run(() => (Task<bool>)PublishCatalog.Invoke(new VeldeNorService(), new object[] { null }));
+        }
+
         /// <summary>A schedule time (Hour 1-12 with AMPM) for the given time's hour and minute.</summary>
         private static ScheduleTimeSettings At(DateTime time, string day = null, string index = null)
         {
@@ -73,11 +87,11 @@ namespace VeldeNor.Tests
             });
             new CachedItem<bool>("IsRunUpdatePublish", true, CacheDurationEnum.Today);
             var service = new VeldeNorService();
-            OnElapsedTime.Invoke(service, new object[] { null, null });
+            Tick(service);
             TestEnvironment.WaitFor(() => IntuneLog.Contains("Catalog  Download Completed"));
             TestEnvironment.WaitFor(() => !CacheHelper.Get<bool>("IsRunUpdatePublish"));
             Assert.True(CacheHelper.HasKey("IsRunApplicationPublish"));
-            OnElapsedTime.Invoke(service, new object[] { null, null });
+            Tick(service);
             Thread.Sleep(1000);
             Assert.Equal(1, TestEnvironment.Count(IntuneLog, $"{type} schedule executed"));
             Assert.Equal(1, TestEnvironment.Count(IntuneLog, "Catalog publishing has been started"));
@@ -98,7 +112,7 @@ namespace VeldeNor.Tests
             foreach (var (change, logged) in cases)
             {
                 TestEnvironment.ResetSettings(s => change(s.ScheduleSettings));
-                OnElapsedTime.Invoke(new VeldeNorService(), new object[] { null, null });
+                Tick(new VeldeNorService());
                 Assert.DoesNotContain("schedule executed", IntuneLog);
                 Assert.Contains(logged ?? "", IntuneLog);
             }
@@ -110,7 +124,7 @@ namespace VeldeNor.Tests
             var settings = TestEnvironment.ResetSettings();
             var wsusLog = Path.Combine(TestEnvironment.VendorFolder, "published-wsus.log");
             File.Delete(wsusLog);
-            Assert.True(await (Task<bool>)PublishCatalog.Invoke(new VeldeNorService(), new object[] { null }));
+            Assert.True(await Publish());
             Assert.Equal(File.ReadAllText(Path.Combine(TestEnvironment.VendorFolder, "catalog.json")), File.ReadAllText(Path.Combine(settings.GeneralSettings.PathSettings.DownloadPath, "catalog.json")));
             Assert.Contains("Catalog  Download Completed", IntuneLog);
             Assert.DoesNotContain("Publishing Started", IntuneLog);
@@ -135,7 +149,7 @@ namespace VeldeNor.Tests
                     s.UrlSettings.CatalogUrl = $"http://127.0.0.1:{port}/catalog.json";
                     s.ScheduleSettings.GetPerProcessTimeOutSecond = 1;
                 });
-                await (Task<bool>)PublishCatalog.Invoke(new VeldeNorService(), new object[] { null });
+                await Publish();
                 Assert.Contains("DownloadCatalog stopped.", IntuneLog);
                 Assert.Contains("Catalog  Download Completed", IntuneLog);
             }
