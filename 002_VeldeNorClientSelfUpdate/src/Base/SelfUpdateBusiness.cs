@@ -26,14 +26,21 @@ namespace VeldeNor.Client.SelfUpdate.Base
         {
             var current = Process.GetCurrentProcess();
             var program = Path.GetFileName(Assembly.GetEntryAssembly().Location);
-            return Process.GetProcessesByName(current.ProcessName).Concat(Process.GetProcessesByName("mono-sgen"))
-                .Any(x => x.Id != current.Id && (x.ProcessName == current.ProcessName || RunsProgram(x.Id, program)));
+            return Process.GetProcessesByName(current.ProcessName).Any(x => x.Id != current.Id)
+                || Process.GetProcessesByName("mono-sgen").Any(x => x.Id != current.Id && RunsProgram(x.Id, program));
         }
 
         private static bool RunsProgram(int processId, string program)
         {
-            var commandLine = $"/proc/{processId}/cmdline";
-            return File.Exists(commandLine) && File.ReadAllText(commandLine).Split('\0').Any(x => Path.GetFileName(x) == program);
+            try
+            {
+                return File.ReadAllText($"/proc/{processId}/cmdline").Split('\0').Any(x => Path.GetFileName(x) == program);
+            }
+            catch (IOException)
+            {
+                // The process has ended meanwhile.
+                return false;
+            }
         }
 
         /// <summary>
