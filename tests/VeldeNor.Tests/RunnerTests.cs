@@ -183,10 +183,10 @@ namespace VeldeNor.Tests
             try
             {
                 var json = Singleton<JsonHelper>.Instance.SerializeObject(App(conflict: ProcessConflictProcessTypeEnum.Confirm)).Replace("\"", "\\\"");
-                var confirm = TestEnvironment.Start("mono", $"E2PUI.exe 1 \"{json}\"");
+                var confirm = Process.Start(new ProcessStartInfo("mono", $"E2PUI.exe 1 \"{json}\"") { WorkingDirectory = TestEnvironment.InstallDir, UseShellExecute = false, RedirectStandardError = true });
                 TestEnvironment.PressEnter("^Yes$");
                 Assert.True(confirm.WaitForExit(30000));
-                Assert.Equal(200, confirm.ExitCode);
+                Assert.True(confirm.ExitCode == 200, confirm.ExitCode + " " + confirm.StandardError.ReadToEnd());
                 Assert.True(app.WaitForExit(3000));
             }
             finally

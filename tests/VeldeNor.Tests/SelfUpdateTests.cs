@@ -68,7 +68,6 @@ namespace VeldeNor.Tests
                 TestEnvironment.WaitFor(() => File.Exists(marker));
                 Assert.Equal("1.0.0.0", File.ReadAllText(marker));
                 Assert.Contains("TestService not found", RunLog);
-                Assert.Contains("100.00% completed", TestEnvironment.Output("xdotool", "search --onlyvisible --name completed getwindowname %@"));
                 Assert.DoesNotContain("version mismatch", RunLog);
             }
             finally

@@ -136,14 +136,16 @@ namespace VeldeNor.Tests
         }
 
         /// <summary>
-        /// Waits for a visible window whose title matches name and presses Enter in it (a dialog's default button).
+        /// Waits for a visible window whose title matches name and presses Enter in it (a dialog's button).
         /// </summary>
         public static void PressEnter(string name)
         {
             string window = null;
             WaitFor(() => (window = Output("xdotool", $"search --onlyvisible --name \"{name}\"").Split('\n').FirstOrDefault(x => x.Trim().Length > 0)) != null);
             Thread.Sleep(500);
-            Output("xdotool", $"key --window {window.Trim()} Return");
+            // xdotool stays a while after the key, so that no process ends while the dialog's program
+            // goes through the process list (Mono throws reading the name of a process that has ended).
+            Output("xdotool", $"key --window {window.Trim()} Return sleep 2");
         }
 
         /// <summary>Ends the process, if it still runs, and waits until it is gone.</summary>
