@@ -88,7 +88,7 @@ namespace VeldeNor.Tests
             new CachedItem<bool>("IsRunUpdatePublish", true, CacheDurationEnum.Today);
             var service = new VeldeNorService();
             Tick(service);
-            TestEnvironment.WaitFor(() => IntuneLog.Contains("Catalog  Download Completed"));
+            TestEnvironment.WaitFor(() => IntuneLog.Contains("Catalog  Download Completed"), state: () => IntuneLog);
             TestEnvironment.WaitFor(() => !CacheHelper.Get<bool>("IsRunUpdatePublish"));
             Assert.True(CacheHelper.HasKey("IsRunApplicationPublish"));
             Tick(service);

@@ -120,12 +120,12 @@ namespace VeldeNor.Tests
             return text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
         }
 
-        public static void WaitFor(Func<bool> condition, int seconds = 30)
+        public static void WaitFor(Func<bool> condition, int seconds = 30, Func<string> state = null)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!condition())
             {
-                Assert.True(DateTime.Now < end, "timed out");
+                Assert.True(DateTime.Now < end, "timed out " + state?.Invoke());
                 Thread.Sleep(200);
             }
         }
