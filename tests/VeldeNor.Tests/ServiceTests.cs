@@ -19,6 +19,7 @@ namespace VeldeNor.Tests
     public class ServiceTests
     {
         private static readonly MethodInfo OnElapsedTime = typeof(VeldeNorService).GetMethod("OnElapsedTime", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo IsPublishingCatalog = typeof(VeldeNorService).GetField("isPublishingCatalog", BindingFlags.Static | BindingFlags.NonPublic);
         private static readonly MethodInfo PublishCatalog = typeof(VeldeNorService).GetMethod("PublishCatalog", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private static string IntuneLog => TestEnvironment.Log(CMTraceLogTypeEnum.Intune);
@@ -74,6 +75,8 @@ namespace VeldeNor.Tests
         [InlineData(ScheduleTypeEnum.Hourly)]
         public void S2_DueScheduleRunsOncePerMinuteAndResetsTheCacheFlags(ScheduleTypeEnum type)
         {
+            // A run that another test started must be over, or this one would find publishing in progress.
+            TestEnvironment.WaitFor(() => !(bool)IsPublishingCatalog.GetValue(null));
             var now = NowWithinMinute();
             var week = ((DayAtMonthEnum)((now.Day - 1) / 7 + 1)).ToString();
             TestEnvironment.ResetSettings(s =>
