@@ -89,11 +89,12 @@ namespace VeldeNor.Tests
                 s.ScheduleSettings.HourlySettings = new ScheduleTimeSettings { Hour = "0" };
             });
             new CachedItem<bool>("IsRunUpdatePublish", true, CacheDurationEnum.Today);
+            new CachedItem<bool>("IsRunApplicationPublish", true, CacheDurationEnum.Today);
             var service = new VeldeNorService();
             Tick(service);
             TestEnvironment.WaitFor(() => IntuneLog.Contains("Catalog  Download Completed"), state: () => IntuneLog);
-            TestEnvironment.WaitFor(() => !CacheHelper.Get<bool>("IsRunUpdatePublish"));
-            Assert.True(CacheHelper.HasKey("IsRunApplicationPublish"));
+            TestEnvironment.WaitFor(() => !CacheHelper.Get<bool>("IsRunUpdatePublish") && !CacheHelper.Get<bool>("IsRunApplicationPublish"));
+            Assert.True(CacheHelper.HasKey("IsRunUpdatePublish") && CacheHelper.HasKey("IsRunApplicationPublish"));
             Tick(service);
             Thread.Sleep(1000);
             Assert.Equal(1, TestEnvironment.Count(IntuneLog, $"{type} schedule executed"));
