@@ -353,12 +353,10 @@ public static class FileExtensions
     public static System.Drawing.Image ToBase64ToImage(this string base64String)
     {
         byte[] imageBytes = Convert.FromBase64String(base64String);
-        using (var ms = new MemoryStream(imageBytes, 0, imageBytes.Length))
-        {
-            // Unlike the byte overload, invalid Base64 text or image data throws here rather than
-            // returning null.
-            return System.Drawing.Image.FromStream(ms, true);
-        }
+        // The stream is left open, as in the byte overload, because the image reads from it for as
+        // long as the image lives. Unlike that overload, invalid Base64 text or image data throws
+        // here rather than returning null.
+        return System.Drawing.Image.FromStream(new MemoryStream(imageBytes, 0, imageBytes.Length), true);
     }
     #endregion ToByteArrayToImage(this byte[] arr)
 

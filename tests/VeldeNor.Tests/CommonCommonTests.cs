@@ -13,6 +13,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Common.Common;
 using Common.Common.Enumerations;
 using Common.Common.Extensions;
 using Common.Common.Generics;
@@ -64,6 +65,7 @@ namespace VeldeNor.Tests
             helper.WriteToFile(file, "one\ntwo");
             Assert.Equal("one\ntwo", helper.ReadAllText(file));
             Assert.Equal(new List<string> { "one", "two" }, helper.ReadAllLines(file));
+            Parallel.For(0, 50, i => helper.WriteToFile(file, new string('x', 10000 + i)));
             Assert.Equal(string.Empty, helper.ReadAllText(Path.Combine(Work, "none.txt")));
             helper.CopyDir(Path.Combine(Work, "sub"), Path.Combine(Work, "copy"), true);
             Assert.Equal(new[] { Path.Combine(Work, "copy", "a.txt") }, helper.GetFiles(Path.Combine(Work, "copy"), "*.txt", true));
@@ -172,6 +174,24 @@ namespace VeldeNor.Tests
             var port = TestEnvironment.FreePort();
             var server = TestEnvironment.StartHttpServer(port, context =>
             {
+                if (context.Request.Url.AbsolutePath == "/slow.exe")
+                {
+                    // 100 kB in about 2.5 s.
+                    context.Response.ContentLength64 = 100000;
+                    try
+                    {
+                        for (var i = 0; i < 50; i++)
+                        {
+                            context.Response.OutputStream.Write(new byte[2000], 0, 2000);
+                            System.Threading.Thread.Sleep(50);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // The client has cancelled.
+                    }
+                    return;
+                }
                 var body = new StreamReader(context.Request.InputStream).ReadToEnd();
                 var answer = Encoding.UTF8.GetBytes($"{context.Request.HttpMethod} {context.Request.Headers["Authorization"]} {body}");
                 context.Response.StatusCode = context.Request.Url.AbsolutePath == "/missing" ? 404 : 200;
@@ -191,8 +211,21 @@ namespace VeldeNor.Tests
                 Assert.True(http.IsAccessableUrl(url + "/x").result);
                 Assert.False(http.IsAccessableUrl(url + "/missing").result);
                 Assert.Equal((false, "url is empty"), http.IsAccessableUrl(""));
+                CommonCommonConstants.EnforceTheUseOfOnlyHTTPSAndTrustedConnections = false;
+                try
+                {
+                    Assert.True(http.IsAccessableUrl(url + "/x").result);
+                    Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+                }
+                finally
+                {
+                    CommonCommonConstants.EnforceTheUseOfOnlyHTTPSAndTrustedConnections = true;
+                }
+                var timedOut = await http.DownloadFile(url + "/slow.exe", null, Work, new WebClient(), 1);
+                Assert.False(timedOut.result);
+                Assert.Contains("more than Max Download Time (1 sec.)", timedOut.message);
                 var download = await http.DownloadFile(url + "/files/tool.exe", null, Work, new WebClient());
-                Assert.True(download.result);
+                Assert.True(download.result, download.message);
                 Assert.Equal(Path.Combine(Work, "tool.exe"), download.filePath);
                 Assert.Equal("GET  ", File.ReadAllText(download.filePath));
                 Assert.EndsWith("unknownDownload", (await http.DownloadFile(url + "/files/tool.exe?v=1", null, Work, new WebClient())).filePath);
@@ -271,6 +304,8 @@ namespace VeldeNor.Tests
             Assert.Equal(loaded.Certificate.Thumbprint, cert.GetCertificateFromStoreThumprint("My", StoreLocation.CurrentUser, loaded.Certificate.Thumbprint).Certificate.Thumbprint);
             Assert.Null(cert.GetCertificateFromStoreThumprint("My", StoreLocation.CurrentUser, loaded.Certificate.Thumbprint.ToLower()).Certificate);
             Assert.Equal("CN=VeldeNorTest", cert.GetCertificateFromStore("My", StoreLocation.CurrentUser, "CN=VeldeNorTest").Certificate.Subject);
+            Assert.True(cert.HasCodeSigning(loaded.Certificate).IsPassed);
+            Assert.Equal(loaded.Certificate.Thumbprint, cert.GetCodeSigningCertificate("My", StoreLocation.CurrentUser, loaded.Certificate.Thumbprint).Certificate?.Thumbprint);
         }
 
         [Fact]
@@ -316,6 +351,24 @@ namespace VeldeNor.Tests
             }
         }
 
+        /// <summary>
+        /// GetDirectorySize, through Mono's C# script runner as another user than root, of a folder
+        /// holding a file and a subfolder that this user may not read.
+        /// </summary>
+        private static string UnreadableFolderSize()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "veldenor-size");
+            if (Directory.Exists(folder))
+                TestEnvironment.Output("rm", $"-rf \"{folder}\"");
+            Directory.CreateDirectory(Path.Combine(folder, "data", "closed"));
+            File.WriteAllText(Path.Combine(folder, "data", "a.txt"), "abc");
+            File.Copy(Path.Combine(TestEnvironment.InstallDir, "Common.Common.dll"), Path.Combine(folder, "Common.Common.dll"));
+            File.WriteAllText(Path.Combine(folder, "size.csx"), $"Console.WriteLine(Common.Common.Helpers.SystemHelper.Instance.GetDirectorySize(new System.IO.DirectoryInfo(\"{folder}/data\")));");
+            TestEnvironment.Output("chmod", $"-R a+rX \"{folder}\"");
+            TestEnvironment.Output("chmod", $"000 \"{folder}/data/closed\"");
+            return TestEnvironment.Output("setpriv", $"--reuid=65534 --regid=65534 --clear-groups csharp -r:\"{folder}/Common.Common.dll\" \"{folder}/size.csx\"").Trim();
+        }
+
         [Fact]
         public void C13_SystemDnsAndRegistryHelpers()
         {
@@ -325,13 +378,20 @@ namespace VeldeNor.Tests
             Assert.Equal((true, 3, "out\n"), system.ProcessFile(Work, "sh", "-c \"pwd >/dev/null; echo out; exit 3\""));
             Assert.False(system.ProcessFile(Work, "no-such-program", "").isSucceed);
             Assert.True(system.GetDirectorySize(new DirectoryInfo(Work)) >= 0);
+            Assert.Equal("-1", UnreadableFolderSize());
             Assert.Equal(-1, system.GetTotalFreeSpace("Q"));
             Assert.True(Singleton<DNSHelper>.Instance.IsConnectedInternet);
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\VeldeNorTest"))
-                key.SetValue("Name", "value");
+            {
+                key.SetValue("Name", @"C:\a ""b""");
+                key.SetValue("Count", 26, RegistryValueKind.DWord);
+                key.SetValue("Data", new byte[] { 1, 171 });
+            }
             var export = Singleton<RegistryHelper>.Instance.RegistryExport(RegistryHive.CurrentUser, @"Software\VeldeNorTest");
             Assert.True(export.isSucceed, export.message);
-            Assert.Contains("\"Name\"=string:value", export.message);
+            Assert.Contains("\"Name\"=\"C:\\\\a \\\"b\\\"\"", export.message);
+            Assert.Contains("\"Count\"=dword:0000001a", export.message);
+            Assert.Contains("\"Data\"=hex:01,ab", export.message);
             Assert.False(Singleton<RegistryHelper>.Instance.RegistryExport(RegistryHive.CurrentUser, @"Software\NoSuchKey").isSucceed);
         }
     }

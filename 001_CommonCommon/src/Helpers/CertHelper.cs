@@ -17,8 +17,9 @@ namespace Common.Common.Helpers
     public class CertHelper : Singleton<CertHelper>
     {
         /// <summary>
-        /// Characters that cmd.exe treats as operators or quoting. Values are placed unquoted into
-        /// a single command line, so any of these characters could split or redirect that command.
+        /// Characters that cmd.exe treats as operators or quoting. Values are placed into a single
+        /// command line, only the file path quoted, so any of these characters could split or
+        /// redirect that command.
         /// </summary>
         private static readonly char[] _unsafeCommandChars = { '&', '|', '<', '>', '^', '"', '\r', '\n' };
         private static bool HasUnsafeCommandChars(params string[] values)
@@ -67,14 +68,14 @@ namespace Common.Common.Helpers
         /// <summary>
         /// Returns IsPassed true even when nothing matches; callers must check Certificate for
         /// null. cn must equal the full Subject string exactly, for example "CN=Foo, O=Bar", not
-        /// just the CN value. The store is opened ReadWrite and never closed.
+        /// just the CN value. The store is opened read-only.
         /// </summary>
         public (bool IsPassed, X509Certificate2 Certificate, string Message) GetCertificateFromStore(string storeName,StoreLocation sl, string cn)
         {
             try
             {
                 X509Store x509Store = new X509Store(storeName.ToString(), sl);
-                x509Store.Open(OpenFlags.ReadWrite);
+                x509Store.Open(OpenFlags.ReadOnly);
                 X509Certificate2Collection collection = x509Store.Certificates;
                 X509Certificate2 certificate = null;
                 foreach (X509Certificate2 item in collection)
@@ -85,6 +86,7 @@ namespace Common.Common.Helpers
                         break;
                     }
                 }
+                x509Store.Close();
                 return (true, certificate, "");
             }
             catch (Exception ex)
@@ -102,7 +104,7 @@ namespace Common.Common.Helpers
             try
             {
                 X509Store x509Store = new X509Store(storeName.ToString(), sl);
-                x509Store.Open(OpenFlags.ReadWrite);
+                x509Store.Open(OpenFlags.ReadOnly);
                 X509Certificate2Collection collection = x509Store.Certificates;
                 X509Certificate2 certificate = null;
                 foreach (X509Certificate2 item in collection)
@@ -113,6 +115,7 @@ namespace Common.Common.Helpers
                         break;
                     }
                 }
+                x509Store.Close();
                 return (true, certificate, "");
             }
             catch (Exception ex)
@@ -143,9 +146,9 @@ namespace Common.Common.Helpers
                         X509Extension current = enhanced.Current;
                         if (find)
                             break;
-                        // Matching on the friendly name depends on the OS display language; on a
-                        // non-English system this check may never succeed.
-                        if (current.Oid.FriendlyName == "Enhanced Key Usage")
+                        // 2.5.29.37 is the Enhanced Key Usage extension; OIDs, unlike friendly
+                        // names, do not depend on the OS display language.
+                        if (current.Oid.Value == "2.5.29.37")
                         {
                             var eee = current as X509EnhancedKeyUsageExtension;
                             var iii = eee.EnhancedKeyUsages;
@@ -155,9 +158,8 @@ namespace Common.Common.Helpers
                                 Oid current1 = oid.Current;
                                 if (find)
                                     break;
-                                // 1.3.6.1.5.5.7.3.3 is the standard id-kp-codeSigning OID. The
-                                // FriendlyName check also depends on the OS language.
-                                if (current1.Value == "1.3.6.1.5.5.7.3.3" && current1.FriendlyName == "Code Signing")
+                                // 1.3.6.1.5.5.7.3.3 is the standard id-kp-codeSigning OID.
+                                if (current1.Value == "1.3.6.1.5.5.7.3.3")
                                 {
                                     find = true;
                                     certificate = certCollection[i];
@@ -198,7 +200,7 @@ namespace Common.Common.Helpers
                         X509Extension current = enhanced.Current;
                         if (find)
                             break;
-                        if (current.Oid.FriendlyName == "Enhanced Key Usage")
+                        if (current.Oid.Value == "2.5.29.37")
                         {
                             var eee = current as X509EnhancedKeyUsageExtension;
                             var iii = eee.EnhancedKeyUsages;
@@ -208,7 +210,7 @@ namespace Common.Common.Helpers
                                 Oid current1 = oid.Current;
                                 if (find)
                                     break;
-                                if (current1.Value == "1.3.6.1.5.5.7.3.3" && current1.FriendlyName == "Code Signing" && certCollection[i].Thumbprint == thumbprint)
+                                if (current1.Value == "1.3.6.1.5.5.7.3.3" && certCollection[i].Thumbprint == thumbprint)
                                 {
                                     find = true;
                                     certificate = certCollection[i];
@@ -248,8 +250,8 @@ namespace Common.Common.Helpers
                 if (cert == null)
                     return (false, -1, "Certificate not found!");
                 // /sm tells signtool to use the machine store instead of the current user's store.
-                var sm = sl == StoreLocation.LocalMachine ? "sm" : "s";
-                var signCommand = $@"{tool} sign /a /debug /{sm} /tr {timeStampUrl} /td sha256 /fd sha256 /s {storeName.ToString()} /sha1 {cert.Thumbprint} {filePath}";
+                var sm = sl == StoreLocation.LocalMachine ? " /sm" : "";
+                var signCommand = $@"{tool} sign /a /debug{sm} /tr {timeStampUrl} /td sha256 /fd sha256 /s {storeName.ToString()} /sha1 {cert.Thumbprint} ""{filePath}""";
                 // IsExists checks the bare name "SignTool.exe", so the check is resolved against
                 // the process's current directory.
                 if (tool.IsExists())
@@ -283,8 +285,8 @@ namespace Common.Common.Helpers
                 X509Certificate2 cert = certificateResponseItem.Certificate;
                 if (cert == null)
                     return (false, -1, "Certificate not found!");
-                var sm = sl == StoreLocation.LocalMachine ? "sm" : "s";
-                var signCommand = $@"{tool} sign /a /debug /{sm} /tr {timeStampUrl} /td sha256 /fd sha256 /s {storeName.ToString()} /sha1 {cert.Thumbprint} {filePath}";
+                var sm = sl == StoreLocation.LocalMachine ? " /sm" : "";
+                var signCommand = $@"{tool} sign /a /debug{sm} /tr {timeStampUrl} /td sha256 /fd sha256 /s {storeName.ToString()} /sha1 {cert.Thumbprint} ""{filePath}""";
                 if (tool.IsExists())
                 {
                     var signResponseItem = SystemHelper.Instance.RunDosCommand(signCommand);
@@ -314,7 +316,7 @@ namespace Common.Common.Helpers
                     while (enhanced.MoveNext())
                     {
                         X509Extension current = enhanced.Current;
-                        if (current.Oid.FriendlyName == "Enhanced Key Usage")
+                        if (current.Oid.Value == "2.5.29.37")
                         {
                             var eee = current as X509EnhancedKeyUsageExtension;
                             var iii = eee.EnhancedKeyUsages;
@@ -322,7 +324,7 @@ namespace Common.Common.Helpers
                             while (oid.MoveNext())
                             {
                                 Oid current1 = oid.Current;
-                                if (current1.Value == "1.3.6.1.5.5.7.3.3" && current1.FriendlyName == "Code Signing")
+                                if (current1.Value == "1.3.6.1.5.5.7.3.3")
                                 {
                                     store.Close();
                                     return certificateCollection[i].Thumbprint;
@@ -359,7 +361,7 @@ namespace Common.Common.Helpers
                     while (enhanced.MoveNext())
                     {
                         X509Extension current = enhanced.Current;
-                        if (current.Oid.FriendlyName == "Enhanced Key Usage")
+                        if (current.Oid.Value == "2.5.29.37")
                         {
                             var eee = current as X509EnhancedKeyUsageExtension;
                             var iii = eee.EnhancedKeyUsages;
@@ -367,7 +369,7 @@ namespace Common.Common.Helpers
                             while (oid.MoveNext())
                             {
                                 Oid current1 = oid.Current;
-                                if (current1.Value == "1.3.6.1.5.5.7.3.3" && current1.FriendlyName == "Code Signing")
+                                if (current1.Value == "1.3.6.1.5.5.7.3.3")
                                 {
                                     result.Add(certCollection[i]);
                                     find = true;
@@ -504,7 +506,7 @@ namespace Common.Common.Helpers
                     X509Extension current = enhanced.Current;
                     if (hasEku)
                         break;
-                    if (current.Oid.FriendlyName == "Enhanced Key Usage")
+                    if (current.Oid.Value == "2.5.29.37")
                     {
                         var eee = current as X509EnhancedKeyUsageExtension;
                         var iii = eee.EnhancedKeyUsages;
@@ -514,7 +516,7 @@ namespace Common.Common.Helpers
                             Oid current1 = oid.Current;
                             if (hasEku)
                                 break;
-                            if (current1.Value == "1.3.6.1.5.5.7.3.3" && current1.FriendlyName == "Code Signing")
+                            if (current1.Value == "1.3.6.1.5.5.7.3.3")
                             {
                                 hasEku = true;
                                 break;

@@ -22,8 +22,8 @@ namespace Common.Common.Helpers
                     return result;
                 }
 
-                var msg = new MailMessage();
-                var smtpClient = new SmtpClient();
+                using var msg = new MailMessage();
+                using var smtpClient = new SmtpClient();
 
                 var adresses = item.ToUser.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).TrimArray();
                 for (int i = 0; i < adresses.Length; i++)
@@ -75,8 +75,8 @@ namespace Common.Common.Helpers
             var result = new ResultItem();
             try
             {
-                var msg = new MailMessage();
-                var smtpClient = new SmtpClient();
+                using var msg = new MailMessage();
+                using var smtpClient = new SmtpClient();
 
                 var adresses = item.ToUser.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).TrimArray();
                 for (int i = 0; i < adresses.Length; i++)
@@ -124,8 +124,8 @@ namespace Common.Common.Helpers
             var result = new ResultItem();
             try
             {
-                var msg = new MailMessage();
-                var smtpClient = new SmtpClient();
+                using var msg = new MailMessage();
+                using var smtpClient = new SmtpClient();
 
                 var adresses = item.ToUser.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).TrimArray();
                 for (int i = 0; i < adresses.Length; i++)
@@ -154,7 +154,7 @@ namespace Common.Common.Helpers
                 smtpClient.Credentials = new NetworkCredential(item.FromUser, item.Password);
                 smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
 
-                smtpClient.Send(msg);
+                await smtpClient.SendMailAsync(msg);
 
                 result.Message = "Email has been sent successfully";
                 return result;

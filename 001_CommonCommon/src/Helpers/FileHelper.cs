@@ -11,9 +11,10 @@ namespace Common.Common.Helpers
 {
     public class FileHelper : Singleton<FileHelper>
     {
+        private static readonly ReaderWriterLock locker = new ReaderWriterLock();
+
         public void WriteToFile(string file, string content)
         {
-            ReaderWriterLock locker = new ReaderWriterLock();
             try
             {
                 Path.GetDirectoryName(file).ToCreateDirectory();

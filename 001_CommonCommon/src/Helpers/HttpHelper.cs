@@ -38,7 +38,7 @@ namespace Common.Common.Helpers
 
                 if (!CommonCommonConstants.EnforceTheUseOfOnlyHTTPSAndTrustedConnections)
                 {
-                    ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
+                    request.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
                     ServicePointManager.Expect100Continue = false;
                 }
 
@@ -73,7 +73,7 @@ namespace Common.Common.Helpers
 
                 if (!CommonCommonConstants.EnforceTheUseOfOnlyHTTPSAndTrustedConnections)
                 {
-                    ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
+                    request.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
                     ServicePointManager.Expect100Continue = false;
                 }
 
@@ -117,7 +117,7 @@ namespace Common.Common.Helpers
                 return;
 
             var avarageSpeed = Math.Truncate(e.BytesReceived / (endDateTime - startDateTime).TotalSeconds);
-            var downloadMissingTime = Math.Truncate(e.TotalBytesToReceive / avarageSpeed) / 60;
+            var downloadMissingTime = Math.Truncate(e.TotalBytesToReceive / avarageSpeed);
 
             if (downloadMissingTime > maxDownloadTimeSec)
             {
@@ -141,6 +141,10 @@ namespace Common.Common.Helpers
         {
             try
             {
+                downloadFileRes = true;
+                downloadFileMessage = string.Empty;
+                isFirst = true;
+                counter = 0;
                 var fileName = destFileName;
                 if (wc == null)
                     return (false, "WebClient is Null", string.Empty);
@@ -156,10 +160,10 @@ namespace Common.Common.Helpers
 
                 WebRequest webRequest = WebRequest.Create(new Uri(url));
                 webRequest.Proxy = wc.Proxy;
-                WebResponse webResponse = webRequest.GetResponse();
+                using WebResponse webResponse = webRequest.GetResponse();
 
                 if (webResponse.Headers.AllKeys.Contains("Content-Disposition") &&
-                    webResponse.Headers["Content-Disposition"].Contains("filename"))
+                    webResponse.Headers["Content-Disposition"].Contains("filename="))
                 {
                     fileName = webResponse.Headers["Content-Disposition"]
                         .Substring(webResponse.Headers["Content-Disposition"].IndexOf("filename=") + 9).Replace("\"", "");
@@ -184,7 +188,17 @@ namespace Common.Common.Helpers
                 {
                     this.maxDownloadTimeSec = maxDownloadTimeSec;
                     downloadDataTagetPath = fileName.ToAttachPath(downloadPath);
-                    await wc.DownloadFileTaskAsync(new Uri(url), downloadDataTagetPath);
+                    // With a time limit, the progress handler cancels a download whose estimated time is longer.
+                    this.wc = maxDownloadTimeSec > 0 ? wc : null;
+                    wc.DownloadProgressChanged += client_DownloadProgressChanged;
+                    try
+                    {
+                        await wc.DownloadFileTaskAsync(new Uri(url), downloadDataTagetPath);
+                    }
+                    finally
+                    {
+                        wc.DownloadProgressChanged -= client_DownloadProgressChanged;
+                    }
                     return (downloadFileRes, downloadFileMessage, downloadDataTagetPath);
                 }
                 else
@@ -240,10 +254,14 @@ namespace Common.Common.Helpers
                 {
                     ServicePointManager.Expect100Continue = true;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                    ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
                 }
 
                 var httpWebRequest = (HttpWebRequest) WebRequest.Create(url);
+
+                if (!CommonCommonConstants.EnforceTheUseOfOnlyHTTPSAndTrustedConnections)
+                {
+                    httpWebRequest.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
+                }
 
                 if (proxy != null)
                 {
@@ -374,7 +392,7 @@ namespace Common.Common.Helpers
         {
             try
             {
-                var sock = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                using var sock = new Socket(SocketType.Stream, ProtocolType.Tcp);
 
                 try
                 {

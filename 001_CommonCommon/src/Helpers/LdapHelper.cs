@@ -21,11 +21,11 @@ namespace Common.Common.Helpers
             {
                 // The cast is valid only because T is DirectoryEntry here, since the factory
                 // returns object and null for any other type.
-                var entry = (DirectoryEntry)await GetDirectoryConnectionObjectAsync<DirectoryEntry>(activeDirectorySettingsItem);
+                using var entry = (DirectoryEntry)await GetDirectoryConnectionObjectAsync<DirectoryEntry>(activeDirectorySettingsItem);
                 // Any single person object found counts as a working connection; T only shapes the
                 // searcher, and the limit of 10 caps the result set.
-                var result = entry.GetSearcher<T>("(&(objectClass=user)(objectCategory=person))", 10)
-                                   .FindOne();
+                using var searcher = entry.GetSearcher<T>("(&(objectClass=user)(objectCategory=person))", 10);
+                var result = searcher.FindOne();
 
                 // A reachable server with no matching user still reports failure, with an empty
                 // message.
@@ -43,7 +43,7 @@ namespace Common.Common.Helpers
         {
             try
             {
-                var principalContext = (PrincipalContext)await GetDirectoryConnectionObjectAsync<PrincipalContext>(activeDirectorySettingsItem);
+                using var principalContext = (PrincipalContext)await GetDirectoryConnectionObjectAsync<PrincipalContext>(activeDirectorySettingsItem);
                 // IsValidUser already yields the (bool, string) pair this method returns.
                 return await Task.FromResult(principalContext.IsValidUser(userName, password));
             }
@@ -63,8 +63,9 @@ namespace Common.Common.Helpers
 
             try
             {
-                var entry = (DirectoryEntry)await GetDirectoryConnectionObjectAsync<DirectoryEntry>(activeDirectorySettingsItem);
-                var result = entry.GetSearcher<T>(filter, sizelimit).FindAll();
+                using var entry = (DirectoryEntry)await GetDirectoryConnectionObjectAsync<DirectoryEntry>(activeDirectorySettingsItem);
+                using var searcher = entry.GetSearcher<T>(filter, sizelimit);
+                using var result = searcher.FindAll();
                 // Mapping into T happens in ToMapList, which supplies both the list and the
                 // message.
                 return await Task.FromResult(result.ToMapList<T>());
@@ -79,11 +80,11 @@ namespace Common.Common.Helpers
         {
             try
             {
-                var entry = (DirectoryEntry)await GetDirectoryConnectionObjectAsync<DirectoryEntry>(activeDirectorySettingsItem);
+                using var entry = (DirectoryEntry)await GetDirectoryConnectionObjectAsync<DirectoryEntry>(activeDirectorySettingsItem);
                 // FindOne yields null when nothing matches, so the outcome of a miss depends on
                 // how ToMapSingle handles null.
-                var result = entry.GetSearcher<T>(filter, sizeLimit)
-                                   .FindOne()
+                using var searcher = entry.GetSearcher<T>(filter, sizeLimit);
+                var result = searcher.FindOne()
                                    .ToMapSingle<T>();
 
                 return await Task.FromResult(result);
@@ -102,11 +103,12 @@ namespace Common.Common.Helpers
 
             try
             {
-                var connectionEntry = (PrincipalContext)await GetDirectoryConnectionObjectAsync<PrincipalContext>(activeDirectorySettingsItem);
+                using var connectionEntry = (PrincipalContext)await GetDirectoryConnectionObjectAsync<PrincipalContext>(activeDirectorySettingsItem);
                 // FindByIdentity yields null for an unknown user; the failure then surfaces as an
                 // exception and is caught below.
-                var user = UserPrincipal.FindByIdentity(connectionEntry, userName);
-                foreach (var item in user.GetGroups())
+                using var user = UserPrincipal.FindByIdentity(connectionEntry, userName);
+                using var groups = user.GetGroups();
+                foreach (var item in groups)
                 {
                     var putobject = ((DirectoryEntry)item.GetUnderlyingObject()).ToMapSingle<T>();
                     // Only the mapped value is kept, so any per-group mapping message is dropped.
@@ -189,12 +191,11 @@ namespace Common.Common.Helpers
             {
                 if (activeDirectorySettingsItem.IsAuthentication)
                 {
-                    // These credentials are passed as stored, without ToDecrypt, unlike the
-                    // PrincipalContext branch.
+                    // As in the PrincipalContext branch, stored credentials are decrypted before binding.
                     return await Task.FromResult<DirectoryEntry>(
                         new DirectoryEntry($@"LDAP://{activeDirectorySettingsItem.DomainFQDN}:{activeDirectorySettingsItem.PortNumber}",
-                                           activeDirectorySettingsItem.UserName,
-                                           activeDirectorySettingsItem.Password,
+                                           activeDirectorySettingsItem.UserName.ToDecrypt(),
+                                           activeDirectorySettingsItem.Password.ToDecrypt(),
                                            (AuthenticationTypes)opts));
                 }
                 else
@@ -227,8 +228,8 @@ namespace Common.Common.Helpers
                 if (activeDirectorySettingsItem.IsSecure && activeDirectorySettingsItem.UserName.IsNotNullOrEmpty() && activeDirectorySettingsItem.Password.IsNotNullOrEmpty())
                     dc = new DirectoryContext(DirectoryContextType.Forest, 
                                               activeDirectorySettingsItem.DomainFQDN,
-                                              activeDirectorySettingsItem.UserName,
-                                              activeDirectorySettingsItem.Password);
+                                              activeDirectorySettingsItem.UserName.ToDecrypt(),
+                                              activeDirectorySettingsItem.Password.ToDecrypt());
                 else
                     dc = new DirectoryContext(DirectoryContextType.Forest, activeDirectorySettingsItem.DomainFQDN);
 

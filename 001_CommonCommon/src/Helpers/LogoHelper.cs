@@ -50,6 +50,9 @@ namespace Common.Common.Helpers
                 }
             }
 
+            bi.Dispose();
+            result.Dispose();
+
             var binaryString = binaryStringBuilder.ToString();
             binaryStringBuilder.Clear();
 

@@ -6,6 +6,7 @@ using Registry = Microsoft.Win32.Registry;
 using RegistryHive = Microsoft.Win32.RegistryHive;
 using RegistryKey = Microsoft.Win32.RegistryKey;
 using RegistryValueKind = Microsoft.Win32.RegistryValueKind;
+using RegistryValueOptions = Microsoft.Win32.RegistryValueOptions;
 using RegistryView = Microsoft.Win32.RegistryView;
 
 namespace Common.Common.Helpers
@@ -27,14 +28,24 @@ namespace Common.Common.Helpers
                     return;
                 foreach (string valuename in valuenames)
                 {
-                    object obj = Key.GetValue(valuename);
+                    object obj = Key.GetValue(valuename, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     RegistryValueKind kind = Key.GetValueKind(valuename);
                     if (obj != null)
                     {
-                        // Each value is written as its kind name in lower case followed by
-                        // ToString(), so binary and multi-string values do not come out in true
-                        // .reg encoding.
-                        sb.AppendLine("\"" + valuename + "\"=" + kind.ToString().ToLower() + ":" + obj.ToString());
+                        // Each value is written in its .reg encoding: a quoted string, a dword in hex,
+                        // or the other kinds as hex bytes (strings in UTF-16 with their terminators).
+                        string data;
+                        switch (kind)
+                        {
+                            case RegistryValueKind.String: data = "\"" + obj.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; break;
+                            case RegistryValueKind.DWord: data = "dword:" + ((int)obj).ToString("x8"); break;
+                            case RegistryValueKind.QWord: data = "hex(b):" + ToHex(BitConverter.GetBytes((long)obj)); break;
+                            case RegistryValueKind.ExpandString: data = "hex(2):" + ToHex(Encoding.Unicode.GetBytes(obj + "\0")); break;
+                            case RegistryValueKind.MultiString: data = "hex(7):" + ToHex(Encoding.Unicode.GetBytes(string.Join("\0", (string[])obj) + "\0\0")); break;
+                            case RegistryValueKind.Binary: data = "hex:" + ToHex((byte[])obj); break;
+                            default: data = kind.ToString().ToLower() + ":" + obj.ToString(); break;
+                        }
+                        sb.AppendLine("\"" + valuename + "\"=" + data);
                     }
                 }
             }
@@ -43,6 +54,11 @@ namespace Common.Common.Helpers
                 // throw ex restarts the stack trace at this method.
                 throw ex;
             }
+        }
+
+        private static string ToHex(byte[] bytes)
+        {
+            return BitConverter.ToString(bytes).Replace('-', ',').ToLower();
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace Common.Common.Helpers
 
                 };
 
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = reidrectStandardOutput
                 };
@@ -57,7 +57,7 @@ namespace Common.Common.Helpers
         {
             try
             {
-                var process = Process.Start(new ProcessStartInfo(fileName, arguments)
+                using var process = Process.Start(new ProcessStartInfo(fileName, arguments)
                 {
                     WorkingDirectory = workingDirectory,
                     RedirectStandardOutput = true,
@@ -127,7 +127,7 @@ namespace Common.Common.Helpers
 
         /// <summary>
         /// Sums file sizes recursively; any error anywhere, such as access denied, makes the whole
-        /// result -1, because a -1 from a subfolder is added before the outer catch.
+        /// result -1.
         /// </summary>
         public long GetDirectorySize(DirectoryInfo d)
         {
@@ -140,7 +140,10 @@ namespace Common.Common.Helpers
                 }
                 foreach (DirectoryInfo dd in d.GetDirectories())
                 {
-                    r += GetDirectorySize(dd);
+                    var size = GetDirectorySize(dd);
+                    if (size == -1)
+                        return -1;
+                    r += size;
                 }
 
                 return r;

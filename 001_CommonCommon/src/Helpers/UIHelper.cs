@@ -253,7 +253,7 @@ namespace Common.Common.Helpers
         public DialogResult ShowInput(ref string input, string caption, bool usePasswordChar = false, int txtMaxLength = 99999)
         {
             System.Drawing.Size size = new System.Drawing.Size(300, 70);
-            Form inputBox = new Form()
+            using Form inputBox = new Form()
             {
                 Font = new Font("Consolas", 10, FontStyle.Regular),
                 StartPosition = FormStartPosition.CenterScreen,
@@ -459,6 +459,8 @@ namespace Common.Common.Helpers
                             if (item.Name == name)
                             {
                                 ctrl.Controls.Remove(item);
+                                (item as PictureBox)?.Image?.Dispose();
+                                item.Dispose();
                                 break;
                             }
                         }
@@ -500,6 +502,9 @@ namespace Common.Common.Helpers
                 {
                     ctrl.BeginInvoke(new Action(() =>
                     {
+                        // Another call may have added its spinner since the check above.
+                        if (ctrl.Controls.ContainsKey(name))
+                            return;
                         ctrl.Controls.Add(pbLoading);
                         pbLoading.BringToFront();
 
