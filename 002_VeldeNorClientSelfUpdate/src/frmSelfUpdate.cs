@@ -27,6 +27,7 @@ namespace VeldeNor.Client.SelfUpdate
         private SelfUpdateSettings settings;
         private SelfUpdateBusiness bus;
         private string? setupFile;
+        private TaskCompletionSource<bool>? download;
 
         public frmSelfUpdate()
         {
@@ -62,6 +63,7 @@ namespace VeldeNor.Client.SelfUpdate
             if (!args.FirstOrDefault(x => x.ToLowerEng().Equals("/i")).IsNullOrEmpty())
             {
                 DownloadAndInstallSetupFile();
+                return;
             }
             Singleton<ClientSettingsHelper>.Instance.InitFiles();
             var _settingsConfig = Singleton<ClientSettingsHelper>.Instance.GetClientSettings();
@@ -76,7 +78,7 @@ namespace VeldeNor.Client.SelfUpdate
             DownloadAndInstallSetupFile();
         }
 
-        private void DownloadAndInstallSetupFile()
+        private async void DownloadAndInstallSetupFile()
         {
             btnDownload.Enabled = false;
             Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Run, settings.ProductServiceName + " is stopping", @"SelfUpdate", null, LogSeverityEnum.Info);
@@ -117,8 +119,12 @@ namespace VeldeNor.Client.SelfUpdate
             }
             try
             {
-                StartDownload(settings.ClientDownloadUrl);
-                Application.DoEvents();
+                // The service stays stopped and the button disabled until the download and its install are done.
+                await StartDownload(settings.ClientDownloadUrl);
+                // After a version mismatch the application exits and the form is gone; pumping messages
+                // then would take the exit's own message (under Mono).
+                if (!IsDisposed)
+                    Application.DoEvents();
                 var _e2pservice = bus.GetServiceByName(settings.ProductServiceName, true);
                 if (_e2pservice != null && _e2pservice.Status == ServiceControllerStatus.Stopped)
                 {
@@ -137,30 +143,49 @@ namespace VeldeNor.Client.SelfUpdate
             btnDownload.Enabled = true;
         }
 
-        private void StartDownload(string? url)
+        /// <summary>
+        /// Downloads the setup on a thread of its own; the task ends when the download has failed, or
+        /// when it is done and its version check and install have run.
+        /// </summary>
+        private Task StartDownload(string? url)
         {
             CheckForIllegalCrossThreadCalls = false;
+            download = new TaskCompletionSource<bool>();
             try
             {
                 Thread thread = new Thread(() =>
                 {
-                    var _proxy = Singleton<ClientSettingsHelper>.Instance.GetWebProxyFromSettings().Item2;
-                    WebClient client = new WebClient()
+                    try
                     {
-                        Proxy = _proxy
-                    };
-                    client.DownloadProgressChanged += client_DownloadProgressChanged;
-                    client.DownloadFileCompleted += client_DownloadFileCompleted;
-                    var _clientSettings = Singleton<ClientSettingsHelper>.Instance.GetClientSettings();
-                    setupFile = settings.SetupLocalFileName.ToAttachPath(_clientSettings.Item1?.GeneralSettings.PathSettings.DownloadPath!);
-                    client.DownloadFileTaskAsync(new Uri(url), setupFile);
+                        var _proxy = Singleton<ClientSettingsHelper>.Instance.GetWebProxyFromSettings().Item2;
+                        WebClient client = new WebClient()
+                        {
+                            Proxy = _proxy
+                        };
+                        client.DownloadProgressChanged += client_DownloadProgressChanged;
+                        client.DownloadFileCompleted += client_DownloadFileCompleted;
+                        var _clientSettings = Singleton<ClientSettingsHelper>.Instance.GetClientSettings();
+                        setupFile = settings.SetupLocalFileName.ToAttachPath(_clientSettings.Item1?.GeneralSettings.PathSettings.DownloadPath!);
+                        client.DownloadFileTaskAsync(new Uri(url), setupFile);
+                    }
+                    catch (Exception ex)
+                    {
+                        DownloadFailed(ex);
+                    }
                 });
                 thread.Start();
             }
             catch (Exception ex)
             {
-                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Run, "Error occured while setup file downloading " + settings.ProductServiceName + " " + ex.Message, @"SelfUpdate", null, LogSeverityEnum.Error);
+                DownloadFailed(ex);
             }
+            return download.Task;
+        }
+
+        private void DownloadFailed(Exception ex)
+        {
+            Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Run, "Error occured while setup file downloading " + settings.ProductServiceName + " " + ex.Message, @"SelfUpdate", null, LogSeverityEnum.Error);
+            download?.TrySetResult(false);
         }
 
         private void client_DownloadProgressChanged(object? sender, DownloadProgressChangedEventArgs e)
@@ -171,7 +196,8 @@ namespace VeldeNor.Client.SelfUpdate
                 double bytesIn = double.Parse(e.BytesReceived.ToString());
 
                 double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
-                double percentage = bytesIn / totalBytes * 100;
+                // Without a content length the total is -1: no percentage can be told.
+                double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0;
 
                 gauge1.Value = Math.Max(gauge1.Minimum, Math.Min(gauge1.Maximum, (int)percentage));
                 gauge1.Refresh();
@@ -184,7 +210,17 @@ namespace VeldeNor.Client.SelfUpdate
             this.BeginInvoke(new MethodInvoker(async () =>
             {
                 btnDownload.Enabled = false;
-                if (await VersionCheck(setupFile)) btnDownload.Enabled = true;
+                try
+                {
+                    if (e.Error != null || e.Cancelled)
+                        DownloadFailed(e.Error ?? new OperationCanceledException());
+                    else if (await VersionCheck(setupFile)) btnDownload.Enabled = true;
+                }
+                finally
+                {
+                    ((WebClient)sender!).Dispose();
+                    download?.TrySetResult(true);
+                }
             }));
         }
 

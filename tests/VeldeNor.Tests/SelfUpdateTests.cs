@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Common.Common.Generics;
 using Common.Common.Helpers;
 using VeldeNor.Client.SelfUpdate.Base;
@@ -23,10 +24,10 @@ namespace VeldeNor.Tests
             return TestEnvironment.Start("mono", "VeldeNor.Client.SelfUpdate.exe " + arguments);
         }
 
-        /// <summary>Settings whose setup download is version 1.0.0.0 at the vendor server stand-in.</summary>
-        private static void WriteSelfUpdateSettings()
+        /// <summary>Settings whose setup download is version 1.0.0.0, by default at the vendor server stand-in.</summary>
+        private static void WriteSelfUpdateSettings(string url = null)
         {
-            var settings = new SelfUpdateSettings { ClientDownloadUrl = TestEnvironment.VendorUrl("files/VeldeNorSetup.exe"), ProductServiceName = "TestService" };
+            var settings = new SelfUpdateSettings { ClientDownloadUrl = url ?? TestEnvironment.VendorUrl("files/VeldeNorSetup.exe"), ProductServiceName = "TestService" };
             Singleton<FileHelper>.Instance.WriteToFile(SettingsFile, Singleton<JsonHelper>.Instance.SerializeObject(settings));
         }
 
@@ -56,22 +57,37 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void U2_MatchingSetupIsDownloadedAndRun()
+        public void U2_MatchingSetupIsDownloadedOnceAndRun()
         {
-            TestEnvironment.ResetSettings();
-            WriteSelfUpdateSettings();
+            // /i and the auto self-update setting together, and the button pressed during the download.
+            TestEnvironment.ResetSettings(s => s.GeneralSettings.UpdateSettings.isAutoSelfUpdate = true);
+            var setup = File.ReadAllBytes(Path.Combine(TestEnvironment.InstallDir, "VeldeNorSetup.exe"));
+            var downloads = 0;
+            var port = TestEnvironment.FreePort();
+            var server = TestEnvironment.StartHttpServer(port, context =>
+            {
+                Interlocked.Increment(ref downloads);
+                Thread.Sleep(4000);
+                context.Response.OutputStream.Write(setup, 0, setup.Length);
+            });
+            WriteSelfUpdateSettings($"http://127.0.0.1:{port}/VeldeNorSetup.exe");
             File.Delete(Path.Combine(TestEnvironment.VendorFolder, "VeldeNorSetup2.exe"));
             var updater = StartUpdater("/i");
             try
             {
+                TestEnvironment.PressEnter("^Self Update$");
                 var marker = Path.Combine(TestEnvironment.InstallDir, "Download", "VeldeNorSetup.exe.installed");
                 TestEnvironment.WaitFor(() => File.Exists(marker));
                 Assert.Equal("1.0.0.0", File.ReadAllText(marker));
+                // A second download at the same time would fail on the setup file the first one writes.
+                Assert.Equal(1, downloads);
+                Assert.DoesNotContain("Error occured", RunLog);
                 Assert.Contains("TestService not found", RunLog);
                 Assert.DoesNotContain("version mismatch", RunLog);
             }
             finally
             {
+                server.Stop();
                 TestEnvironment.Stop(updater);
             }
         }
