@@ -9,6 +9,7 @@ using Microsoft.Win32;
 using VeldeNor.Common.Helpers;
 using VeldeNor.JalteNix;
 using VeldeNor.JalteNix.Core.Enums;
+using VeldeNor.JalteNix.Core.Helpers;
 using VeldeNor.JalteNix.Core.Items;
 using Xunit;
 
@@ -96,6 +97,7 @@ namespace VeldeNor.Tests
             Assert.Contains("E2PUI.exe\" 2 \"The application is being updated, please wait.\"", Debugger(AppProcess + ".exe").ToString());
             Assert.Equal(7, await run);
             Assert.Null(Debugger(AppProcess + ".exe"));
+            Assert.True(Singleton<RegeditHelper>.Instance.ContinueProcess(AppProcess + ".exe"));
 
             Assert.Equal(0, RunStart("install", App()));
             Assert.Equal("1.0.0.0", File.ReadAllText(Marker));
@@ -158,16 +160,16 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void J4_InvalidItemOrEmptyConfigIsLoggedAndGivesZero()
+        public void J4_InvalidItemOrEmptyConfigIsLoggedAndFails()
         {
             var config = Path.Combine(Work, "app.json");
             File.WriteAllText(config, Singleton<JsonHelper>.Instance.SerializeObject(App()));
             var start = TestEnvironment.Start("mono", $"VeldeNor.JalteNix.exe Bogus \"{config}\"");
             start.WaitForExit();
-            Assert.Equal(0, start.ExitCode);
+            Assert.Equal(255, start.ExitCode);
             Assert.Contains("Error - Runner Item not validation", TestEnvironment.Log(CMTraceLogTypeEnum.JalteNix));
             Assert.False(File.Exists(Marker));
-            Assert.Equal(0, Run(RunTypeEnum.Install, null));
+            Assert.Equal(-1, Run(RunTypeEnum.Install, null));
             Assert.Contains("Path : " + config, TestEnvironment.Log(CMTraceLogTypeEnum.JalteNix));
         }
 

@@ -33,17 +33,19 @@ namespace VeldeNor.JalteNix.Core.Helpers
                             }
                             break;
                         case ProcessConflictProcessTypeEnum.Confirm:
-                            var proc = new Process
+                            using (var proc = new Process
                             {
                                 StartInfo = new ProcessStartInfo
                                 {
                                     FileName = CoreConstant.UIToolName,
                                     Arguments = string.Format("{0} \"{1}\"", Convert.ToInt32(ProcessConflictProcessTypeEnum.Confirm), Singleton<JsonHelper>.Instance.SerializeObject(appInfoItem).Replace("\"", "\\\"")),
                                 }
-                            };
-                            proc.Start();
-                            proc.WaitForExit();
-                            return proc.ExitCode == 200;
+                            })
+                            {
+                                proc.Start();
+                                proc.WaitForExit();
+                                return proc.ExitCode == 200;
+                            }
                     }
                 }
             }

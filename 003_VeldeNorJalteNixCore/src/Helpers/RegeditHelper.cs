@@ -29,9 +29,9 @@ namespace VeldeNor.JalteNix.Core.Helpers
 
                 foreach (var registryKey in registries)
                 {
-                    registryKey
-                        .CreateSubKey(rId + "\\" + fileName, true)
-                        .SetValue("debugger", parameter);
+                    using (registryKey)
+                    using (var subKey = registryKey.CreateSubKey(rId + "\\" + fileName, true))
+                        subKey.SetValue("debugger", parameter);
                 }
                 return true;
             }
@@ -53,11 +53,12 @@ namespace VeldeNor.JalteNix.Core.Helpers
                     RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)
                 };
 
+                // Both views may be the same key, so the value may already be gone in the second.
                 foreach (var registryKey in registries)
                 {
-                    registryKey
-                        .OpenSubKey(file_name, true)
-                        .DeleteValue("debugger");
+                    using (registryKey)
+                    using (var subKey = registryKey.OpenSubKey(file_name, true))
+                        subKey?.DeleteValue("debugger", false);
                 }
                 return true;
             }

@@ -38,7 +38,7 @@ namespace VeldeNor.JalteNix
             if (!runnerItem.IsValid())
             {
                 log.SetLog("Error - Runner Item not validation");
-                return 0;
+                return -1;
             }
             var content = File.ReadAllText(runnerItem.ConfigFilePath);
             if (content == null || content.Length == 0)
@@ -48,7 +48,7 @@ namespace VeldeNor.JalteNix
                 sb.AppendLine("Content : " + File.ReadAllText(runnerItem.ConfigFilePath, Encoding.UTF8));
 
                 log.SetLog(sb.ToString());
-                return 0;
+                return -1;
             }
             var parameters = new AppInfoItem();
             parameters = Singleton<JsonHelper>.Instance.DeserizalizeObject<AppInfoItem>(content);
@@ -386,14 +386,14 @@ namespace VeldeNor.JalteNix
         private List<RegisteryInfoItem> InitRegistryUninstallKeys(ref PropertyInfo[] props, RegistryView registryOsType)
         {
             string registryUninstallSubKeyString = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-            var RegistryUninstallKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryOsType);
-            var RegistryUninstallSubKeyNames = RegistryUninstallKey.OpenSubKey(registryUninstallSubKeyString).GetSubKeyNames();
+            using var RegistryUninstallKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryOsType);
+            using var RegistryUninstallSubKey = RegistryUninstallKey.OpenSubKey(registryUninstallSubKeyString);
+            var RegistryUninstallSubKeyNames = RegistryUninstallSubKey.GetSubKeyNames();
             int resultKeyCount = 0;
             List<RegisteryInfoItem> result = new List<RegisteryInfoItem>();
             foreach (string subKeyName in RegistryUninstallSubKeyNames)
             {
-                RegistryKey mSubKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryOsType);
-                mSubKey = mSubKey.OpenSubKey($"{ registryUninstallSubKeyString }\\{ subKeyName }");
+                using RegistryKey mSubKey = RegistryUninstallSubKey.OpenSubKey(subKeyName);
 
                 RegisteryInfoItem registeryItem = new RegisteryInfoItem();
 
@@ -439,11 +439,13 @@ namespace VeldeNor.JalteNix
                 {
                     if (isStop)
                     {
-                        Singleton<RegeditHelper>.Instance.StopProcess(processName + ".exe");
+                        if (!Singleton<RegeditHelper>.Instance.StopProcess(processName + ".exe"))
+                            log.SetLog("Error - " + processName + ".exe could not be blocked");
                     }
                     else
                     {
-                        Singleton<RegeditHelper>.Instance.ContinueProcess(processName + ".exe");
+                        if (!Singleton<RegeditHelper>.Instance.ContinueProcess(processName + ".exe"))
+                            log.SetLog("Error - " + processName + ".exe could not be unblocked");
                     }
                 }
             }
