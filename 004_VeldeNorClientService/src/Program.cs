@@ -35,6 +35,10 @@ namespace VeldeNor.Client.Service
                 OnStartMethod.Invoke(service, new object[] { new string[] { } });
             }
 
+            // The services run until the user asks them to stop.
+            Console.WriteLine("Press Enter to stop the services.");
+            Console.ReadLine();
+
             MethodInfo OnStopMethod = typeof(ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic);
             foreach (ServiceBase service in arr)
             {

@@ -57,18 +57,20 @@ namespace VeldeNor.Client.Service
                 info.SheduleLast.LastSynchronizationStatus = "-";
 
                 global::Common.Common.Generics.Singleton<ClientSettingsHelper>.Instance.SetLastInfoSettings(info);
-
+            }
+            catch (Exception ex)
+            {
+                // If anything above throws, this log line is its only trace; the timer still starts,
+                // and every tick reads the settings anew.
+                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message, "OnStart", settings, LogSeverityEnum.Info);
+            }
+            finally
+            {
                 this.timer.Elapsed += new ElapsedEventHandler(OnElapsedTime);
                 // The interval is 17 seconds. The first tick comes one interval after start, not
                 // immediately.
                 this.timer.Interval = 17000;
                 this.timer.Enabled = true;
-            }
-            catch (Exception ex)
-            {
-                // If anything above throws, the timer is never enabled, and the service keeps
-                // running without a schedule. The only trace is this log line.
-                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message, "OnStart", settings, LogSeverityEnum.Info);
             }
         }
 
@@ -114,8 +116,9 @@ namespace VeldeNor.Client.Service
                             int minute = this.settings.ScheduleSettings.DailySettings.Minute.ToIntDef(0);
                             bool isPM = this.settings.ScheduleSettings.DailySettings.AMPM.ToUpper() == "PM" ? true : false;
                             // A PM hour has 12 added, so "3" PM becomes 15. "12" PM becomes 24 and
-                            // is mapped back to 12 below. An AM hour is used as entered.
-                            hour = isPM == true ? hour += 12 : hour += 0;
+                            // is mapped back to 12 below. "12" AM is midnight, 0; other AM hours are
+                            // used as entered.
+                            hour = isPM == true ? hour += 12 : hour %= 12;
                             if (hour == 24)
                             {
                                 hour = 12;
@@ -135,16 +138,20 @@ namespace VeldeNor.Client.Service
                                 {
                                     global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
-
-                                    var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
-                                    if (summary.Item1 == false)
+                                    try
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
+                                        if (summary.Item1 == false)
+                                        {
+                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        }
                                     }
-
-                                    // Reached only after the awaited publish returns, whether it
-                                    // succeeded or not, so the next due schedule may start again.
-                                    isPublishingCatalog = false;
+                                    finally
+                                    {
+                                        // Reached whether the awaited publish succeeded, failed or
+                                        // threw, so the next due schedule may start again.
+                                        isPublishingCatalog = false;
+                                    }
 
                                     // Reset cache
                                     new CachedItem<bool>(this.cacheKeyUpdate, false, CacheDurationEnum.Today);
@@ -169,7 +176,7 @@ namespace VeldeNor.Client.Service
                             int hourW = this.settings.ScheduleSettings.WeeklySettings.Hour.ToIntDef(0);
                             int minuteW = this.settings.ScheduleSettings.WeeklySettings.Minute.ToIntDef(0);
                             bool isPMW = this.settings.ScheduleSettings.WeeklySettings.AMPM.ToUpper() == "PM" ? true : false;
-                            hourW = isPMW == true ? hourW += 12 : hourW += 0;
+                            hourW = isPMW == true ? hourW += 12 : hourW %= 12;
 
                             if (hourW == 24)
                             {
@@ -187,13 +194,18 @@ namespace VeldeNor.Client.Service
                                 {
                                     global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
-
-                                    var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
-                                    if (summary.Item1 == false)
+                                    try
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
+                                        if (summary.Item1 == false)
+                                        {
+                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        }
                                     }
-                                    isPublishingCatalog = false;
+                                    finally
+                                    {
+                                        isPublishingCatalog = false;
+                                    }
 
                                     // Reset cache
                                     new CachedItem<bool>(this.cacheKeyUpdate, false, CacheDurationEnum.Today);
@@ -221,7 +233,7 @@ namespace VeldeNor.Client.Service
                             int hourAt = this.settings.ScheduleSettings.AtSettings.Hour.ToIntDef(0);
                             int minuteAt = this.settings.ScheduleSettings.AtSettings.Minute.ToIntDef(0);
                             bool isPMAt = this.settings.ScheduleSettings.AtSettings.AMPM.ToUpper() == "PM" ? true : false;
-                            hourAt = isPMAt == true ? hourAt += 12 : hourAt += 0;
+                            hourAt = isPMAt == true ? hourAt += 12 : hourAt %= 12;
 
                             if (hourAt == 24)
                             {
@@ -240,13 +252,18 @@ namespace VeldeNor.Client.Service
                                 {
                                     global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
-
-                                    var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
-                                    if (summary.Item1 == false)
+                                    try
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stoppe.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
+                                        if (summary.Item1 == false)
+                                        {
+                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stoppe.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        }
                                     }
-                                    isPublishingCatalog = false;
+                                    finally
+                                    {
+                                        isPublishingCatalog = false;
+                                    }
 
                                     // Reset cache
                                     new CachedItem<bool>(this.cacheKeyUpdate, false, CacheDurationEnum.Today);
@@ -268,7 +285,7 @@ namespace VeldeNor.Client.Service
                             int hourM = this.settings.ScheduleSettings.MonthlySettings.Hour.ToIntDef(0);
                             int minuteM = this.settings.ScheduleSettings.MonthlySettings.Minute.ToIntDef(0);
                             bool isPMM = this.settings.ScheduleSettings.MonthlySettings.AMPM.ToUpper() == "PM" ? true : false;
-                            hourM = isPMM == true ? hourM += 12 : hourM += 0;
+                            hourM = isPMM == true ? hourM += 12 : hourM %= 12;
                             if (hourM == 24)
                             {
                                 hourM = 12;
@@ -294,13 +311,18 @@ namespace VeldeNor.Client.Service
                                 {
                                     global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
-
-                                    var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
-                                    if (summary.Item1 == false)
+                                    try
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
+                                        if (summary.Item1 == false)
+                                        {
+                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        }
                                     }
-                                    isPublishingCatalog = false;
+                                    finally
+                                    {
+                                        isPublishingCatalog = false;
+                                    }
 
                                     // Reset cache
                                     new CachedItem<bool>(this.cacheKeyUpdate, false, CacheDurationEnum.Today);
@@ -340,14 +362,18 @@ namespace VeldeNor.Client.Service
                                 {
                                     global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
-
-                                    var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
-                                    if (summary.Item1 == false)
+                                    try
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
+                                        if (summary.Item1 == false)
+                                        {
+                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                        }
                                     }
-
-                                    isPublishingCatalog = false;
+                                    finally
+                                    {
+                                        isPublishingCatalog = false;
+                                    }
 
                                     // Reset cache
                                     new CachedItem<bool>(this.cacheKeyUpdate, false, CacheDurationEnum.Today);

@@ -123,6 +123,56 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
+        public void S2_TwelveAmIsMidnightUnderMonoService()
+        {
+            TestEnvironment.ResetSettings(s => s.ScheduleSettings.DailySettings = new ScheduleTimeSettings { Hour = "12", Minute = "0", AMPM = "AM" });
+            var lockFile = Path.Combine(TestEnvironment.InstallDir, "service.lock");
+            File.Delete(lockFile);
+            // The service's clock starts at midnight; its first tick comes 17 seconds later. faketime
+            // stays while the service runs.
+            var faketime = TestEnvironment.Start("faketime", $"\"{DateTime.Today:yyyy-MM-dd} 00:00:00\" mono-service -l:\"{lockFile}\" VeldeNor.Client.Service.exe");
+            try
+            {
+                TestEnvironment.WaitFor(() => IntuneLog.Contains("Daily schedule executed h:0 m:0"), 40, () => IntuneLog);
+            }
+            finally
+            {
+                TestEnvironment.WaitFor(() => File.Exists(lockFile));
+                TestEnvironment.Output("kill", File.ReadAllText(lockFile).Trim());
+                TestEnvironment.WaitFor(() => IntuneLog.Contains("Service is stopped"));
+                TestEnvironment.Stop(faketime);
+            }
+        }
+
+        [Fact]
+        public void S2_RunWhoseLicenceLookupFailsLeavesTheNextRunFree()
+        {
+            TestEnvironment.WaitFor(() => !(bool)IsPublishingCatalog.GetValue(null));
+            var now = NowWithinMinute();
+            var port = TestEnvironment.FreePort();
+            var server = TestEnvironment.StartHttpServer(port, context =>
+            {
+                var answer = System.Text.Encoding.UTF8.GetBytes("not a licence");
+                context.Response.OutputStream.Write(answer, 0, answer.Length);
+            });
+            try
+            {
+                TestEnvironment.ResetSettings(s =>
+                {
+                    s.UrlSettings.LicenseServerUrl = $"http://127.0.0.1:{port}/license";
+                    s.ScheduleSettings.DailySettings = At(now);
+                });
+                Tick(new VeldeNorService());
+                TestEnvironment.WaitFor(() => IntuneLog.Contains("Exception:"), state: () => IntuneLog);
+                Assert.False((bool)IsPublishingCatalog.GetValue(null));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public async Task S3_RefusedLicenceRunsOnlyTheCatalogDownload()
         {
             var settings = TestEnvironment.ResetSettings();
