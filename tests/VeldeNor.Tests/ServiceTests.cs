@@ -206,6 +206,8 @@ namespace VeldeNor.Tests
                 await Publish();
                 Assert.Contains("DownloadCatalog stopped.", IntuneLog);
                 Assert.Contains("Catalog  Download Completed", IntuneLog);
+                // The download goes on past the timeout; it ends before the next test clears the logs.
+                TestEnvironment.WaitFor(() => TestEnvironment.Log(CMTraceLogTypeEnum.Catalog).Contains("Catalog download"));
             }
             finally
             {
