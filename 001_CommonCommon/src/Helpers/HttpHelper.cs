@@ -229,12 +229,14 @@ namespace Common.Common.Helpers
                     {
                         httpClientHandler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
                     }
+                    httpClient.Dispose();
                     httpClient = new HttpClient(httpClientHandler);
                 }
 
                 httpClient.Timeout = TimeSpan.FromMinutes(20);
 
-                var response = await httpClient.PostAsync(url, content);
+                using var client = httpClient;
+                using var response = await httpClient.PostAsync(url, content);
 
                 var responseContent = await response.Content.ReadAsStringAsync();
 
@@ -312,10 +314,12 @@ namespace Common.Common.Helpers
                     {
                         httpClientHandler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
                     }
+                    httpClient.Dispose();
                     httpClient = new HttpClient(httpClientHandler);
                 }
 
-                var response = await httpClient.GetAsync(url);
+                using var client = httpClient;
+                using var response = await httpClient.GetAsync(url);
 
                 var responseContent = await response.Content.ReadAsStringAsync();
 
@@ -342,14 +346,16 @@ namespace Common.Common.Helpers
                     {
                         httpClientHandler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
                     }
+                    httpClient.Dispose();
                     httpClient = new HttpClient(httpClientHandler);
                 }
+                using var client = httpClient;
                 var responseContent = string.Empty;
                 var statusCode = HttpStatusCode.OK;
                 using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, url))
                 {
                     requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    var response = await httpClient.SendAsync(requestMessage);
+                    using var response = await httpClient.SendAsync(requestMessage);
                     responseContent = await response.Content.ReadAsStringAsync();
 
                     statusCode = response.StatusCode;
