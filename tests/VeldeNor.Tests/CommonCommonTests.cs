@@ -37,7 +37,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C1_FileAndPathExtensions()
+        public void FileAndPathExtensions()
         {
             Assert.Equal("my-file-1-txt", "My File (1).txt".ToFixFileName());
             Assert.Equal("defaultname", "\t".ToFixFileName());
@@ -58,7 +58,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C2_FileHelper()
+        public void FileHelper()
         {
             var helper = Singleton<FileHelper>.Instance;
             var file = Path.Combine(Work, "sub", "a.txt");
@@ -77,7 +77,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C3_CacheHelperStoresExpiresAndMatchesKeys()
+        public void CacheHelperStoresExpiresAndMatchesKeys()
         {
             CacheHelper.ClearAll();
             new CachedItem<bool>("Flag_One", true, CacheDurationEnum.Today);
@@ -98,7 +98,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C4_CryptoHelperRoundTripAndWrongSecret()
+        public void CryptoHelperRoundTripAndWrongSecret()
         {
             var crypto = Singleton<CryptoHelper>.Instance;
             var secret = crypto.EncryptStringAES("hello", StringExtensions.CompanyKey);
@@ -113,7 +113,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C5_PasswordPolicyAndRandomValues()
+        public void PasswordPolicyAndRandomValues()
         {
             var password = Singleton<PasswordHelper>.Instance;
             Assert.True(password.IsValidPasswordPolicy("abcdEF12"));
@@ -139,7 +139,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C6_JsonValidationZipExpressionsAndObjects()
+        public void JsonValidationZipExpressionsAndObjects()
         {
             var json = Singleton<JsonHelper>.Instance;
             var dto = json.DeserizalizeObject<Dto>(json.SerializeObject(new Dto { Name = "n", Count = 9 }));
@@ -169,7 +169,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public async Task C7_HttpHelperAgainstLoopbackServer()
+        public async Task HttpHelperAgainstLoopbackServer()
         {
             var port = TestEnvironment.FreePort();
             var server = TestEnvironment.StartHttpServer(port, context =>
@@ -238,7 +238,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public async Task C8_EmailHelperAgainstLoopbackSmtp()
+        public async Task EmailHelperAgainstLoopbackSmtp()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -285,7 +285,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C10_CertHelperWithCertificateMadeForTheTest()
+        public void CertHelperWithCertificateMadeForTheTest()
         {
             var pem = Path.Combine(Work, "c.pem");
             var pfx = Path.Combine(Work, "c.pfx");
@@ -309,7 +309,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C11_LogoHelperOnPlainImages()
+        public void LogoHelperOnPlainImages()
         {
             var image = Path.Combine(Work, "plain.png");
             using (var bitmap = new Bitmap(4, 4))
@@ -325,7 +325,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C12_UIHelperUnderXvfb()
+        public void UIHelperUnderXvfb()
         {
             var ui = Singleton<UIHelper>.Instance;
             using (var form = new Form())
@@ -370,7 +370,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void C13_SystemDnsAndRegistryHelpers()
+        public void SystemDnsAndRegistryHelpers()
         {
             var system = Singleton<SystemHelper>.Instance;
             Assert.Equal((true, 0, ""), system.RunDosCommand("echo hello"));

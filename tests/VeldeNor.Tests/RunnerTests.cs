@@ -90,7 +90,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public async Task J1_InstallBlocksTheAppWhileTheSetupRunsAndGivesItsExitCode()
+        public async Task InstallBlocksTheAppWhileTheSetupRunsAndGivesItsExitCode()
         {
             var run = Task.Run(() => Run(RunTypeEnum.Install, App(fileName: "sh", isip: "-c \"sleep 2; exit 7\"")));
             TestEnvironment.WaitFor(() => Debugger(AppProcess + ".exe") != null);
@@ -107,7 +107,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void J2_UninstallFindsTheEntryByPatternElseRunsTheCustomCommandLine()
+        public void UninstallFindsTheEntryByPatternElseRunsTheCustomCommandLine()
         {
             RunStart("Install", App());
             Assert.Equal(0, RunStart("Uninstall", App()));
@@ -145,7 +145,7 @@ namespace VeldeNor.Tests
         [Theory]
         [InlineData(ProcessConflictProcessTypeEnum.Kill, true)]
         [InlineData(ProcessConflictProcessTypeEnum.None, false)]
-        public void J3_ConflictingProcessIsKilledOrLeftAlone(ProcessConflictProcessTypeEnum conflict, bool isKilled)
+        public void ConflictingProcessIsKilledOrLeftAlone(ProcessConflictProcessTypeEnum conflict, bool isKilled)
         {
             var app = TestEnvironment.StartNamedProcess(AppProcess);
             try
@@ -160,7 +160,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void J4_InvalidItemOrEmptyConfigIsLoggedAndFails()
+        public void InvalidItemOrEmptyConfigIsLoggedAndFails()
         {
             var config = Path.Combine(Work, "app.json");
             File.WriteAllText(config, Singleton<JsonHelper>.Instance.SerializeObject(App()));
@@ -174,7 +174,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void J5_E2PUIShowsTheMessageAndOnYesKillsTheProcessAndExits200()
+        public void E2PUIShowsTheMessageAndOnYesKillsTheProcessAndExits200()
         {
             var message = TestEnvironment.Start("mono", "E2PUI.exe 2 \"The application is being updated, please wait.\"");
             TestEnvironment.PressEnter("^OK$");

@@ -32,7 +32,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void U1_FirstStartWritesTheSettingsAndASecondInstanceClosesItself()
+        public void FirstStartWritesTheSettingsAndASecondInstanceClosesItself()
         {
             TestEnvironment.ResetSettings();
             var first = StartUpdater();
@@ -57,7 +57,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void U2_MatchingSetupIsDownloadedOnceAndRun()
+        public void MatchingSetupIsDownloadedOnceAndRun()
         {
             // /i and the auto self-update setting together, and the button pressed during the download.
             TestEnvironment.ResetSettings(s => s.GeneralSettings.UpdateSettings.isAutoSelfUpdate = true);
@@ -93,7 +93,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void U2_MismatchTurnsAutoSelfUpdateOffAndExits()
+        public void MismatchTurnsAutoSelfUpdateOffAndExits()
         {
             TestEnvironment.ResetSettings(s => s.GeneralSettings.UpdateSettings.isAutoSelfUpdate = true);
             WriteSelfUpdateSettings();

@@ -53,7 +53,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void S1_StartAndStopUnderMonoService()
+        public void StartAndStopUnderMonoService()
         {
             TestEnvironment.ResetSettings();
             Directory.Delete(Path.Combine(TestEnvironment.InstallDir, "Settings"), true);
@@ -73,7 +73,7 @@ namespace VeldeNor.Tests
         [InlineData(ScheduleTypeEnum.At)]
         [InlineData(ScheduleTypeEnum.Monthly)]
         [InlineData(ScheduleTypeEnum.Hourly)]
-        public void S2_DueScheduleRunsOncePerMinuteAndResetsTheCacheFlags(ScheduleTypeEnum type)
+        public void DueScheduleRunsOncePerMinuteAndResetsTheCacheFlags(ScheduleTypeEnum type)
         {
             // A run that another test started must be over, or this one would find publishing in progress.
             TestEnvironment.WaitFor(() => !(bool)IsPublishingCatalog.GetValue(null));
@@ -102,7 +102,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void S2_ScheduleNotDueDisabledOrWithABadDayDoesNotRun()
+        public void ScheduleNotDueDisabledOrWithABadDayDoesNotRun()
         {
             var now = NowWithinMinute();
             var otherWeek = ((DayAtMonthEnum)((now.Day - 1) / 7 % 4 + 2)).ToString();
@@ -123,7 +123,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void S2_TwelveAmIsMidnightUnderMonoService()
+        public void TwelveAmIsMidnightUnderMonoService()
         {
             TestEnvironment.ResetSettings(s => s.ScheduleSettings.DailySettings = new ScheduleTimeSettings { Hour = "12", Minute = "0", AMPM = "AM" });
             var lockFile = Path.Combine(TestEnvironment.InstallDir, "service.lock");
@@ -145,7 +145,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public void S2_RunWhoseLicenceLookupFailsLeavesTheNextRunFree()
+        public void RunWhoseLicenceLookupFailsLeavesTheNextRunFree()
         {
             TestEnvironment.WaitFor(() => !(bool)IsPublishingCatalog.GetValue(null));
             var now = NowWithinMinute();
@@ -173,7 +173,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public async Task S3_RefusedLicenceRunsOnlyTheCatalogDownload()
+        public async Task RefusedLicenceRunsOnlyTheCatalogDownload()
         {
             var settings = TestEnvironment.ResetSettings();
             var wsusLog = Path.Combine(TestEnvironment.VendorFolder, "published-wsus.log");
@@ -186,7 +186,7 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
-        public async Task S3_DownloadPastThePerProcessTimeoutIsLoggedAsStopped()
+        public async Task DownloadPastThePerProcessTimeoutIsLoggedAsStopped()
         {
             var port = TestEnvironment.FreePort();
             var requests = 0;
