@@ -470,7 +470,7 @@ namespace VeldeNor.Client.Service
                     try
                     {
                         global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Application Publishing Started", "Service", settings, LogSeverityEnum.Warning);
-                        await ApplicationClientUIBusiness.Instance(cmtraceLoglogTypeEnum: CMTraceLogTypeEnum.Catalog).PublishApplication();
+                        await ApplicationClientUIBusiness.Instance(cmtraceLogTypeEnum: CMTraceLogTypeEnum.Catalog).PublishApplication();
                         global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Application Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
                     }
                     catch (Exception ex)
@@ -489,7 +489,7 @@ namespace VeldeNor.Client.Service
                 {
                     try
                     {
-                        IntuneApplicationBusiness intuneBusiness = (new IntuneApplicationBusiness(cmtraceLoglogTypeEnum: CMTraceLogTypeEnum.IntuneApplication));
+                        IntuneApplicationBusiness intuneBusiness = (new IntuneApplicationBusiness(cmtraceLogTypeEnum: CMTraceLogTypeEnum.IntuneApplication));
 
                         global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Application Publishing Started", "Service", settings, LogSeverityEnum.Warning);
                         await intuneBusiness.PublishApplication();
@@ -497,7 +497,7 @@ namespace VeldeNor.Client.Service
                         // The same instance is used for the second pass. Its log type is switched
                         // first so that the update pass, run with true, writes to the Intune
                         // update log.
-                        intuneBusiness.cmtraceLoglogTypeEnum = CMTraceLogTypeEnum.IntuneUpdate;
+                        intuneBusiness.cmtraceLogTypeEnum = CMTraceLogTypeEnum.IntuneUpdate;
 
                         global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Update Publishing Started", "Service", settings, LogSeverityEnum.Warning);
                         await intuneBusiness.PublishApplication(true);
@@ -522,7 +522,7 @@ namespace VeldeNor.Client.Service
                         global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Defender Publishing Started", "Service", settings, LogSeverityEnum.Warning);
                         // Defender is the only step that receives the token source, so it alone
                         // can be cancelled while it is running.
-                        await DefenderClientUIBusiness.Instance(cmtraceLoglogTypeEnum: CMTraceLogTypeEnum.Defender).Publish(ctsPub);
+                        await DefenderClientUIBusiness.Instance(cmtraceLogTypeEnum: CMTraceLogTypeEnum.Defender).Publish(ctsPub);
                         global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Defender Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
                     }
                     catch (Exception ex)

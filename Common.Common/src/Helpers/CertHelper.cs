@@ -150,16 +150,16 @@ namespace Common.Common.Helpers
                         // names, do not depend on the OS display language.
                         if (current.Oid.Value == "2.5.29.37")
                         {
-                            var eee = current as X509EnhancedKeyUsageExtension;
-                            var iii = eee.EnhancedKeyUsages;
-                            OidEnumerator oid = iii.GetEnumerator();
+                            var enhancedKeyUsageExtension = current as X509EnhancedKeyUsageExtension;
+                            var enhancedKeyUsages = enhancedKeyUsageExtension.EnhancedKeyUsages;
+                            OidEnumerator oid = enhancedKeyUsages.GetEnumerator();
                             while (oid.MoveNext())
                             {
-                                Oid current1 = oid.Current;
+                                Oid currentOid = oid.Current;
                                 if (find)
                                     break;
                                 // 1.3.6.1.5.5.7.3.3 is the standard id-kp-codeSigning OID.
-                                if (current1.Value == "1.3.6.1.5.5.7.3.3")
+                                if (currentOid.Value == "1.3.6.1.5.5.7.3.3")
                                 {
                                     find = true;
                                     certificate = certCollection[i];
@@ -202,15 +202,15 @@ namespace Common.Common.Helpers
                             break;
                         if (current.Oid.Value == "2.5.29.37")
                         {
-                            var eee = current as X509EnhancedKeyUsageExtension;
-                            var iii = eee.EnhancedKeyUsages;
-                            OidEnumerator oid = iii.GetEnumerator();
+                            var enhancedKeyUsageExtension = current as X509EnhancedKeyUsageExtension;
+                            var enhancedKeyUsages = enhancedKeyUsageExtension.EnhancedKeyUsages;
+                            OidEnumerator oid = enhancedKeyUsages.GetEnumerator();
                             while (oid.MoveNext())
                             {
-                                Oid current1 = oid.Current;
+                                Oid currentOid = oid.Current;
                                 if (find)
                                     break;
-                                if (current1.Value == "1.3.6.1.5.5.7.3.3" && certCollection[i].Thumbprint == thumbprint)
+                                if (currentOid.Value == "1.3.6.1.5.5.7.3.3" && certCollection[i].Thumbprint == thumbprint)
                                 {
                                     find = true;
                                     certificate = certCollection[i];
@@ -318,13 +318,13 @@ namespace Common.Common.Helpers
                         X509Extension current = enhanced.Current;
                         if (current.Oid.Value == "2.5.29.37")
                         {
-                            var eee = current as X509EnhancedKeyUsageExtension;
-                            var iii = eee.EnhancedKeyUsages;
-                            OidEnumerator oid = iii.GetEnumerator();
+                            var enhancedKeyUsageExtension = current as X509EnhancedKeyUsageExtension;
+                            var enhancedKeyUsages = enhancedKeyUsageExtension.EnhancedKeyUsages;
+                            OidEnumerator oid = enhancedKeyUsages.GetEnumerator();
                             while (oid.MoveNext())
                             {
-                                Oid current1 = oid.Current;
-                                if (current1.Value == "1.3.6.1.5.5.7.3.3")
+                                Oid currentOid = oid.Current;
+                                if (currentOid.Value == "1.3.6.1.5.5.7.3.3")
                                 {
                                     store.Close();
                                     return certificateCollection[i].Thumbprint;
@@ -363,13 +363,13 @@ namespace Common.Common.Helpers
                         X509Extension current = enhanced.Current;
                         if (current.Oid.Value == "2.5.29.37")
                         {
-                            var eee = current as X509EnhancedKeyUsageExtension;
-                            var iii = eee.EnhancedKeyUsages;
-                            OidEnumerator oid = iii.GetEnumerator();
+                            var enhancedKeyUsageExtension = current as X509EnhancedKeyUsageExtension;
+                            var enhancedKeyUsages = enhancedKeyUsageExtension.EnhancedKeyUsages;
+                            OidEnumerator oid = enhancedKeyUsages.GetEnumerator();
                             while (oid.MoveNext())
                             {
-                                Oid current1 = oid.Current;
-                                if (current1.Value == "1.3.6.1.5.5.7.3.3")
+                                Oid currentOid = oid.Current;
+                                if (currentOid.Value == "1.3.6.1.5.5.7.3.3")
                                 {
                                     result.Add(certCollection[i]);
                                     find = true;
@@ -508,15 +508,15 @@ namespace Common.Common.Helpers
                         break;
                     if (current.Oid.Value == "2.5.29.37")
                     {
-                        var eee = current as X509EnhancedKeyUsageExtension;
-                        var iii = eee.EnhancedKeyUsages;
-                        OidEnumerator oid = iii.GetEnumerator();
+                        var enhancedKeyUsageExtension = current as X509EnhancedKeyUsageExtension;
+                        var enhancedKeyUsages = enhancedKeyUsageExtension.EnhancedKeyUsages;
+                        OidEnumerator oid = enhancedKeyUsages.GetEnumerator();
                         while (oid.MoveNext())
                         {
-                            Oid current1 = oid.Current;
+                            Oid currentOid = oid.Current;
                             if (hasEku)
                                 break;
-                            if (current1.Value == "1.3.6.1.5.5.7.3.3")
+                            if (currentOid.Value == "1.3.6.1.5.5.7.3.3")
                             {
                                 hasEku = true;
                                 break;

@@ -114,8 +114,8 @@ namespace Common.Common.Helpers
 
         public string GetDirectoryName(string directory)
         {
-            DirectoryInfo dir1 = new DirectoryInfo(directory);
-            return dir1.Name;
+            DirectoryInfo directoryInfo = new DirectoryInfo(directory);
+            return directoryInfo.Name;
         }
 
         public string GetEncoding(string filename)
@@ -158,10 +158,10 @@ namespace Common.Common.Helpers
             {
                 byte[] buff = new byte[2];
 
-                using (FileStream file1 = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    file1.Read(buff, 0, 2);
-                    file1.Close();
+                    fileStream.Read(buff, 0, 2);
+                    fileStream.Close();
                 }
 
                 return buff.SequenceEqual(header);

@@ -20,7 +20,7 @@ namespace Common.Common.Helpers
             {
                 // Verb is ignored when UseShellExecute is false, so the command runs with the
                 // caller's rights.
-                var reidrectStandardOutput = new ProcessStartInfo("cmd", $"/c {cmd}")
+                var processStartInfo = new ProcessStartInfo("cmd", $"/c {cmd}")
                 {
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
@@ -31,7 +31,7 @@ namespace Common.Common.Helpers
 
                 using var process = new Process
                 {
-                    StartInfo = reidrectStandardOutput
+                    StartInfo = processStartInfo
                 };
 
                 process.Start();

@@ -53,9 +53,9 @@ namespace Common.Common.Helpers
                     parent = ctrl[0];
                 }
 
-                item.MouseMove += new MouseEventHandler((ss, ee) =>
+                item.MouseMove += new MouseEventHandler((sender, e) =>
                 {
-                    if (ee.Button == MouseButtons.Left)
+                    if (e.Button == MouseButtons.Left)
                     {
                         // The control holds mouse capture while the button is down. Releasing it
                         // first lets the caption message start the window move.
@@ -92,40 +92,40 @@ namespace Common.Common.Helpers
             {
                 if (ctrl is TextBox)
                 {
-                    (ctrl as TextBox).Enter += new EventHandler((ss, ee) =>
+                    (ctrl as TextBox).Enter += new EventHandler((sender, e) =>
                     {
-                        (ss as TextBox).BackColor = activeBgColor;
+                        (sender as TextBox).BackColor = activeBgColor;
                     });
 
-                    (ctrl as TextBox).Leave += new EventHandler((ss, ee) =>
+                    (ctrl as TextBox).Leave += new EventHandler((sender, e) =>
                     {
-                        (ss as TextBox).BackColor = passiveBgColor;
+                        (sender as TextBox).BackColor = passiveBgColor;
                     });
                 }
 
                 if (ctrl is ComboBox)
                 {
-                    (ctrl as ComboBox).Enter += new EventHandler((ss, ee) =>
+                    (ctrl as ComboBox).Enter += new EventHandler((sender, e) =>
                     {
-                        (ss as ComboBox).BackColor = activeBgColor;
+                        (sender as ComboBox).BackColor = activeBgColor;
                     });
 
-                    (ctrl as ComboBox).Leave += new EventHandler((ss, ee) =>
+                    (ctrl as ComboBox).Leave += new EventHandler((sender, e) =>
                     {
-                        (ss as ComboBox).BackColor = passiveBgColor;
+                        (sender as ComboBox).BackColor = passiveBgColor;
                     });
                 }
 
                 if (ctrl is NumericUpDown)
                 {
-                    (ctrl as NumericUpDown).Enter += new EventHandler((ss, ee) =>
+                    (ctrl as NumericUpDown).Enter += new EventHandler((sender, e) =>
                     {
-                        (ss as NumericUpDown).BackColor = activeBgColor;
+                        (sender as NumericUpDown).BackColor = activeBgColor;
                     });
 
-                    (ctrl as NumericUpDown).Leave += new EventHandler((ss, ee) =>
+                    (ctrl as NumericUpDown).Leave += new EventHandler((sender, e) =>
                     {
-                        (ss as NumericUpDown).BackColor = passiveBgColor;
+                        (sender as NumericUpDown).BackColor = passiveBgColor;
                     });
                 }
             }
@@ -173,10 +173,10 @@ namespace Common.Common.Helpers
                     g.ReadOnly = true;
                     g.AllowUserToAddRows = false;
                     // Suppresses the default error dialog for cell formatting and parsing errors.
-                    g.DataError += new DataGridViewDataErrorEventHandler((ss, ee) =>
+                    g.DataError += new DataGridViewDataErrorEventHandler((sender, e) =>
                     {
-                        ee.ThrowException = false;
-                        ee.Cancel = false;
+                        e.ThrowException = false;
+                        e.Cancel = false;
                     });
 
                     // AllCells sizes each column to its widest cell, while ColumnHeader fits the
@@ -430,9 +430,9 @@ namespace Common.Common.Helpers
         public void RtbDetectUrl(RichTextBox rtb)
         {
             rtb.DetectUrls = true;
-            rtb.LinkClicked += new LinkClickedEventHandler((ss, ee) =>
+            rtb.LinkClicked += new LinkClickedEventHandler((sender, e) =>
             {
-                SystemHelper.Instance.Run(ee.LinkText);
+                SystemHelper.Instance.Run(e.LinkText);
             });
         }
 

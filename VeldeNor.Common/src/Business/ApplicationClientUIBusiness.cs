@@ -10,22 +10,22 @@ namespace VeldeNor.Common.Business
     /// </summary>
     public class ApplicationClientUIBusiness
     {
-        private readonly CMTraceLogTypeEnum cmtraceLoglogTypeEnum;
+        private readonly CMTraceLogTypeEnum cmtraceLogTypeEnum;
 
-        private ApplicationClientUIBusiness(CMTraceLogTypeEnum cmtraceLoglogTypeEnum)
+        private ApplicationClientUIBusiness(CMTraceLogTypeEnum cmtraceLogTypeEnum)
         {
-            this.cmtraceLoglogTypeEnum = cmtraceLoglogTypeEnum;
+            this.cmtraceLogTypeEnum = cmtraceLogTypeEnum;
         }
 
         /// <summary>An instance that logs under the given log type.</summary>
-        public static ApplicationClientUIBusiness Instance(CMTraceLogTypeEnum cmtraceLoglogTypeEnum)
+        public static ApplicationClientUIBusiness Instance(CMTraceLogTypeEnum cmtraceLogTypeEnum)
         {
-            return new ApplicationClientUIBusiness(cmtraceLoglogTypeEnum);
+            return new ApplicationClientUIBusiness(cmtraceLogTypeEnum);
         }
 
         public Task PublishApplication()
         {
-            return Singleton<CatalogBusiness>.Instance.Publish(CatalogKindEnum.Application, Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1.UrlSettings.WSUSServerUrl, cmtraceLoglogTypeEnum);
+            return Singleton<CatalogBusiness>.Instance.Publish(CatalogKindEnum.Application, Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1.UrlSettings.WSUSServerUrl, cmtraceLogTypeEnum);
         }
     }
 }

@@ -11,23 +11,23 @@ namespace VeldeNor.Common.Business
     /// </summary>
     public class DefenderClientUIBusiness
     {
-        private readonly CMTraceLogTypeEnum cmtraceLoglogTypeEnum;
+        private readonly CMTraceLogTypeEnum cmtraceLogTypeEnum;
 
-        private DefenderClientUIBusiness(CMTraceLogTypeEnum cmtraceLoglogTypeEnum)
+        private DefenderClientUIBusiness(CMTraceLogTypeEnum cmtraceLogTypeEnum)
         {
-            this.cmtraceLoglogTypeEnum = cmtraceLoglogTypeEnum;
+            this.cmtraceLogTypeEnum = cmtraceLogTypeEnum;
         }
 
         /// <summary>An instance that logs under the given log type.</summary>
-        public static DefenderClientUIBusiness Instance(CMTraceLogTypeEnum cmtraceLoglogTypeEnum)
+        public static DefenderClientUIBusiness Instance(CMTraceLogTypeEnum cmtraceLogTypeEnum)
         {
-            return new DefenderClientUIBusiness(cmtraceLoglogTypeEnum);
+            return new DefenderClientUIBusiness(cmtraceLogTypeEnum);
         }
 
         /// <summary>Stops between entries once cts is cancelled.</summary>
         public Task Publish(CancellationTokenSource cts)
         {
-            return Singleton<CatalogBusiness>.Instance.Publish(CatalogKindEnum.Defender, Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1.UrlSettings.DefenderServerUrl, cmtraceLoglogTypeEnum, cts);
+            return Singleton<CatalogBusiness>.Instance.Publish(CatalogKindEnum.Defender, Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1.UrlSettings.DefenderServerUrl, cmtraceLogTypeEnum, cts);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace VeldeNor.JalteNix.Core.Helpers
         {
             try
             {
-                const string rId = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options";
+                const string imageFileExecutionOptionsKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options";
                 var registries = new List<RegistryKey>
                 {
                     RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64),
@@ -30,7 +30,7 @@ namespace VeldeNor.JalteNix.Core.Helpers
                 foreach (var registryKey in registries)
                 {
                     using (registryKey)
-                    using (var subKey = registryKey.CreateSubKey(rId + "\\" + fileName, true))
+                    using (var subKey = registryKey.CreateSubKey(imageFileExecutionOptionsKey + "\\" + fileName, true))
                         subKey.SetValue("debugger", parameter);
                 }
                 return true;
@@ -45,8 +45,8 @@ namespace VeldeNor.JalteNix.Core.Helpers
         {
             try
             {
-                const string rId = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\" + "";
-                var file_name = fileName.Insert(0, rId);
+                const string imageFileExecutionOptionsKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\";
+                var subKeyPath = fileName.Insert(0, imageFileExecutionOptionsKey);
                 var registries = new List<RegistryKey>
                 {
                     RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64),
@@ -57,7 +57,7 @@ namespace VeldeNor.JalteNix.Core.Helpers
                 foreach (var registryKey in registries)
                 {
                     using (registryKey)
-                    using (var subKey = registryKey.OpenSubKey(file_name, true))
+                    using (var subKey = registryKey.OpenSubKey(subKeyPath, true))
                         subKey?.DeleteValue("debugger", false);
                 }
                 return true;

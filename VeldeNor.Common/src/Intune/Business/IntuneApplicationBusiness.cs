@@ -12,17 +12,17 @@ namespace VeldeNor.Common.Intune.Business
     public class IntuneApplicationBusiness
     {
         /// <summary>The log type of the next publishing pass.</summary>
-        public CMTraceLogTypeEnum cmtraceLoglogTypeEnum;
+        public CMTraceLogTypeEnum cmtraceLogTypeEnum;
 
-        public IntuneApplicationBusiness(CMTraceLogTypeEnum cmtraceLoglogTypeEnum)
+        public IntuneApplicationBusiness(CMTraceLogTypeEnum cmtraceLogTypeEnum)
         {
-            this.cmtraceLoglogTypeEnum = cmtraceLoglogTypeEnum;
+            this.cmtraceLogTypeEnum = cmtraceLogTypeEnum;
         }
 
         /// <summary>Publishes the applications, or with isUpdate the updates.</summary>
         public Task PublishApplication(bool isUpdate = false)
         {
-            return Singleton<CatalogBusiness>.Instance.Publish(isUpdate ? CatalogKindEnum.Update : CatalogKindEnum.Application, Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1.UrlSettings.IntuneServerUrl, cmtraceLoglogTypeEnum);
+            return Singleton<CatalogBusiness>.Instance.Publish(isUpdate ? CatalogKindEnum.Update : CatalogKindEnum.Application, Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1.UrlSettings.IntuneServerUrl, cmtraceLogTypeEnum);
         }
     }
 }

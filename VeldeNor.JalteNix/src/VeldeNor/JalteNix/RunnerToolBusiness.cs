@@ -200,12 +200,12 @@ namespace VeldeNor.JalteNix
             }
             return 0;
         }
-        private static string UninstallReplace(string str1)
+        private static string UninstallReplace(string uninstallString)
         {
-            string str2 = "/qn";
-            string str3 = "/lv \"" + Directory.GetCurrentDirectory() + "\\msi.log\"";
-            string str4 = str1.Replace("/X", "/x ").Replace("/i", "/x ").Replace("/I", "/x ").Replace("{", " \"{").Replace("}", "}\" ");
-            return (str4 + " " + str2 + " " + str3).Replace("  ", " ");
+            string quietOption = "/qn";
+            string logOption = "/lv \"" + Directory.GetCurrentDirectory() + "\\msi.log\"";
+            string uninstallCommand = uninstallString.Replace("/X", "/x ").Replace("/i", "/x ").Replace("/I", "/x ").Replace("{", " \"{").Replace("}", "}\" ");
+            return (uninstallCommand + " " + quietOption + " " + logOption).Replace("  ", " ");
         }
 
         private (bool, RegisteryInfoItem) SearchRegisteryInfo(AppInfoItem appInfoItem)
@@ -345,7 +345,7 @@ namespace VeldeNor.JalteNix
             var startWiths = searchTextArr.Where(x => !x.StartsWith("%") && x.EndsWith("%")).Select(x => x.TrimEnd(new char[] { '%' }));
             var endWiths = searchTextArr.Where(x => x.StartsWith("%") && !x.EndsWith("%")).Select(x => x.TrimStart(new char[] { '%' }));
             var contains = searchTextArr.Where(x => x.StartsWith("%") && x.EndsWith("%")).Select(x => x.TrimStart(new char[] { '%' }).TrimEnd(new char[] { '%' }));
-            var bottle = searchTextArr.Where(x => x.StartsWith("~")).Select(x => x.TrimStart(new char[] { '~' }));
+            var excludes = searchTextArr.Where(x => x.StartsWith("~")).Select(x => x.TrimStart(new char[] { '~' }));
 
             // % sql style wildcard to check part of value
             var displayNameArr = DisplayName.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -374,13 +374,13 @@ namespace VeldeNor.JalteNix
                 isContains = contains.Count() == displayNameArr.Count(a => contains.Any(b => a.ToLowerEng().IndexOf(b.ToLowerEng()) != -1));
             }
 
-            var isBottle = true;
-            if (bottle.Count() > 0)
+            var isNotExcluded = true;
+            if (excludes.Count() > 0)
             {
-                isBottle = bottle.Count(a => displayNameArr.Any(b => a.ToLowerEng().StartsWith(b.ToLowerEng()))) == 0;
+                isNotExcluded = excludes.Count(a => displayNameArr.Any(b => a.ToLowerEng().StartsWith(b.ToLowerEng()))) == 0;
             }
 
-            return isRegular && isStartWith && isEndWith && isContains && isBottle;
+            return isRegular && isStartWith && isEndWith && isContains && isNotExcluded;
         }
 
         private List<RegisteryInfoItem> InitRegistryUninstallKeys(ref PropertyInfo[] props, RegistryView registryOsType)
