@@ -57,7 +57,7 @@ public static class FileExtensions
                 using (FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 4096, FileOptions.SequentialScan))
                 {
                     // Base64 of the 20-byte hash, which is 28 characters.
-                    string value = Convert.ToBase64String(sha1.ComputeHash(fileStream)).ToString();
+                    string value = Convert.ToBase64String(sha1.ComputeHash(fileStream));
 
                     fileStream.Close();
 

@@ -193,9 +193,9 @@ namespace VeldeNor.Client.SelfUpdate
             this.BeginInvoke(new MethodInvoker(() =>
             {
                 btnDownload.Enabled = false;
-                double bytesIn = double.Parse(e.BytesReceived.ToString());
+                double bytesIn = e.BytesReceived;
 
-                double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+                double totalBytes = e.TotalBytesToReceive;
                 // Without a content length the total is -1: no percentage can be told.
                 double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0;
 

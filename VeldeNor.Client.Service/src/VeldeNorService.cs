@@ -44,25 +44,25 @@ namespace VeldeNor.Client.Service
             {
                 // The files must be initialised before settings are read, since both come from the
                 // same helper.
-                global::Common.Common.Generics.Singleton<ClientSettingsHelper>.Instance.InitFiles();
-                this.settings = global::Common.Common.Generics.Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1;
+                Singleton<ClientSettingsHelper>.Instance.InitFiles();
+                this.settings = Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1;
 
-                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"[InteractiveMod:{Environment.UserInteractive}] Service is started", "OnStart", settings, LogSeverityEnum.Info);
+                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"[InteractiveMod:{Environment.UserInteractive}] Service is started", "OnStart", settings, LogSeverityEnum.Info);
 
-                var info = global::Common.Common.Generics.Singleton<ClientSettingsHelper>.Instance.GetLastInfoSettings().Item1;
+                var info = Singleton<ClientSettingsHelper>.Instance.GetLastInfoSettings().Item1;
 
                 // Records the service start as the last synchronization, with "-" as the status,
                 // before any scheduled run has taken place.
                 info.SheduleLast.LastSynchronization = DateTime.Now;
                 info.SheduleLast.LastSynchronizationStatus = "-";
 
-                global::Common.Common.Generics.Singleton<ClientSettingsHelper>.Instance.SetLastInfoSettings(info);
+                Singleton<ClientSettingsHelper>.Instance.SetLastInfoSettings(info);
             }
             catch (Exception ex)
             {
                 // If anything above throws, this log line is its only trace; the timer still starts,
                 // and every tick reads the settings anew.
-                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message, "OnStart", settings, LogSeverityEnum.Info);
+                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message, "OnStart", settings, LogSeverityEnum.Info);
             }
             finally
             {
@@ -77,7 +77,7 @@ namespace VeldeNor.Client.Service
         protected override void OnStop()
         {
             // This only writes a log entry; nothing else is done on stop.
-            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Service is stopped", "OnStop", settings, LogSeverityEnum.Info);
+            Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Service is stopped", "OnStop", settings, LogSeverityEnum.Info);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace VeldeNor.Client.Service
                 // A new token source is created on every tick. The run that is started keeps the
                 // source it was given, while later ticks replace the field.
                 this.cts = new CancellationTokenSource();
-                this.settings = global::Common.Common.Generics.Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1;
+                this.settings = Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1;
 
                 // The whole-run deadline is built from hours, so a value of 2 gives 02:00:00. The
                 // same token source is passed to the publish so that it can stop between steps.
@@ -104,7 +104,7 @@ namespace VeldeNor.Client.Service
 
                 if (!this.settings.ScheduleSettings.DisableSchedule)
                 {
-                    this.settings = global::Common.Common.Generics.Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1;
+                    this.settings = Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1;
                     switch (this.settings.ScheduleSettings.ScheduleType)
                     {
                         case ScheduleTypeEnum.Daily:
@@ -114,11 +114,11 @@ namespace VeldeNor.Client.Service
                             // failing.
                             int hour = this.settings.ScheduleSettings.DailySettings.Hour.ToIntDef(0);
                             int minute = this.settings.ScheduleSettings.DailySettings.Minute.ToIntDef(0);
-                            bool isPM = this.settings.ScheduleSettings.DailySettings.AMPM.ToUpper() == "PM" ? true : false;
+                            bool isPM = this.settings.ScheduleSettings.DailySettings.AMPM.ToUpper() == "PM";
                             // A PM hour has 12 added, so "3" PM becomes 15. "12" PM becomes 24 and
                             // is mapped back to 12 below. "12" AM is midnight, 0; other AM hours are
                             // used as entered.
-                            hour = isPM == true ? hour += 12 : hour %= 12;
+                            hour = isPM ? hour + 12 : hour % 12;
                             if (hour == 24)
                             {
                                 hour = 12;
@@ -128,7 +128,7 @@ namespace VeldeNor.Client.Service
                             {
                                 this.flags.AddIfNotExists(flagKeyTime);
 
-                                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Daily schedule executed h:{hour} m:{minute} isPM:{isPM}", "Timer", settings, LogSeverityEnum.Info);
+                                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Daily schedule executed h:{hour} m:{minute} isPM:{isPM}", "Timer", settings, LogSeverityEnum.Info);
 
                                 // The flag is static and volatile so every tick sees the current
                                 // value. Because the timer keeps firing while a publish is
@@ -136,14 +136,14 @@ namespace VeldeNor.Client.Service
                                 // overlapping a running one.
                                 if (!isPublishingCatalog)
                                 {
-                                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
+                                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
                                     try
                                     {
                                         var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
                                         if (summary.Item1 == false)
                                         {
-                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                            Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
                                         }
                                     }
                                     finally
@@ -161,7 +161,7 @@ namespace VeldeNor.Client.Service
                                 {
                                     if (this.settings.GeneralSettings.LogSettings.LogType == LogTypeEnum.Verbose)
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", settings, LogSeverityEnum.Warning);
+                                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", settings, LogSeverityEnum.Warning);
                                     }
                                 }
                             }
@@ -175,8 +175,8 @@ namespace VeldeNor.Client.Service
                                 this.settings.ScheduleSettings.WeeklySettings.Day);
                             int hourW = this.settings.ScheduleSettings.WeeklySettings.Hour.ToIntDef(0);
                             int minuteW = this.settings.ScheduleSettings.WeeklySettings.Minute.ToIntDef(0);
-                            bool isPMW = this.settings.ScheduleSettings.WeeklySettings.AMPM.ToUpper() == "PM" ? true : false;
-                            hourW = isPMW == true ? hourW += 12 : hourW %= 12;
+                            bool isPMW = this.settings.ScheduleSettings.WeeklySettings.AMPM.ToUpper() == "PM";
+                            hourW = isPMW ? hourW + 12 : hourW % 12;
 
                             if (hourW == 24)
                             {
@@ -188,18 +188,18 @@ namespace VeldeNor.Client.Service
                             {
                                 this.flags.AddIfNotExists(flagKeyTime);
 
-                                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Weekly schedule executed d:{day} h:{hourW} m:{minuteW} isPM:{isPMW}", "Timer", settings, LogSeverityEnum.Info);
+                                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Weekly schedule executed d:{day} h:{hourW} m:{minuteW} isPM:{isPMW}", "Timer", settings, LogSeverityEnum.Info);
 
                                 if (!isPublishingCatalog)
                                 {
-                                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
+                                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
                                     try
                                     {
                                         var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
                                         if (summary.Item1 == false)
                                         {
-                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                            Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
                                         }
                                     }
                                     finally
@@ -215,7 +215,7 @@ namespace VeldeNor.Client.Service
                                 {
                                     if (this.settings.GeneralSettings.LogSettings.LogType == LogTypeEnum.Verbose)
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", settings, LogSeverityEnum.Info);
+                                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", settings, LogSeverityEnum.Info);
                                     }
                                 }
                             }
@@ -232,8 +232,8 @@ namespace VeldeNor.Client.Service
                                 this.settings.ScheduleSettings.AtSettings.Day);
                             int hourAt = this.settings.ScheduleSettings.AtSettings.Hour.ToIntDef(0);
                             int minuteAt = this.settings.ScheduleSettings.AtSettings.Minute.ToIntDef(0);
-                            bool isPMAt = this.settings.ScheduleSettings.AtSettings.AMPM.ToUpper() == "PM" ? true : false;
-                            hourAt = isPMAt == true ? hourAt += 12 : hourAt %= 12;
+                            bool isPMAt = this.settings.ScheduleSettings.AtSettings.AMPM.ToUpper() == "PM";
+                            hourAt = isPMAt ? hourAt + 12 : hourAt % 12;
 
                             if (hourAt == 24)
                             {
@@ -246,18 +246,18 @@ namespace VeldeNor.Client.Service
                             {
                                 this.flags.AddIfNotExists(flagKeyTime);
 
-                                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"At schedule executed i:{index} d:{dayAt} h:{hourAt} m:{minuteAt} isPM:{isPMAt}", "Timer", settings, LogSeverityEnum.Info);
+                                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"At schedule executed i:{index} d:{dayAt} h:{hourAt} m:{minuteAt} isPM:{isPMAt}", "Timer", settings, LogSeverityEnum.Info);
 
                                 if (!isPublishingCatalog)
                                 {
-                                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
+                                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
                                     try
                                     {
                                         var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
                                         if (summary.Item1 == false)
                                         {
-                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stoppe.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                            Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stoppe.", "Catalog", this.settings, LogSeverityEnum.Warning);
                                         }
                                     }
                                     finally
@@ -273,7 +273,7 @@ namespace VeldeNor.Client.Service
                                 {
                                     if (this.settings.GeneralSettings.LogSettings.LogType == LogTypeEnum.Verbose)
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", this.settings, LogSeverityEnum.Info);
+                                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", this.settings, LogSeverityEnum.Info);
                                     }
                                 }
                             }
@@ -284,8 +284,8 @@ namespace VeldeNor.Client.Service
                             int dayM = this.settings.ScheduleSettings.MonthlySettings.Index.ToIntDef(0);
                             int hourM = this.settings.ScheduleSettings.MonthlySettings.Hour.ToIntDef(0);
                             int minuteM = this.settings.ScheduleSettings.MonthlySettings.Minute.ToIntDef(0);
-                            bool isPMM = this.settings.ScheduleSettings.MonthlySettings.AMPM.ToUpper() == "PM" ? true : false;
-                            hourM = isPMM == true ? hourM += 12 : hourM %= 12;
+                            bool isPMM = this.settings.ScheduleSettings.MonthlySettings.AMPM.ToUpper() == "PM";
+                            hourM = isPMM ? hourM + 12 : hourM % 12;
                             if (hourM == 24)
                             {
                                 hourM = 12;
@@ -306,17 +306,17 @@ namespace VeldeNor.Client.Service
                             {
                                 this.flags.AddIfNotExists(flagKeyTime);
 
-                                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Monthly schedule executed d:{dayM} h:{hourM} m:{minuteM} isPM:{isPMM}", "Test", settings, LogSeverityEnum.Info);
+                                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Monthly schedule executed d:{dayM} h:{hourM} m:{minuteM} isPM:{isPMM}", "Test", settings, LogSeverityEnum.Info);
                                 if (!isPublishingCatalog)
                                 {
-                                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
+                                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
                                     try
                                     {
                                         var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
                                         if (summary.Item1 == false)
                                         {
-                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                            Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
                                         }
                                     }
                                     finally
@@ -332,7 +332,7 @@ namespace VeldeNor.Client.Service
                                 {
                                     if (this.settings.GeneralSettings.LogSettings.LogType == LogTypeEnum.Verbose)
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", settings, LogSeverityEnum.Info);
+                                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", settings, LogSeverityEnum.Info);
                                     }
                                 }
                             }
@@ -351,7 +351,7 @@ namespace VeldeNor.Client.Service
                             {
                                 this.flags.AddIfNotExists(flagKeyTime);
 
-                                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Hourly schedule executed h:{hourH}", "Timer", settings, LogSeverityEnum.Info);
+                                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Hourly schedule executed h:{hourH}", "Timer", settings, LogSeverityEnum.Info);
 
                                 // Restarting the count here makes the next hourly run a full
                                 // period away. The other schedule types zero it on every tick, so
@@ -360,14 +360,14 @@ namespace VeldeNor.Client.Service
 
                                 if (!isPublishingCatalog)
                                 {
-                                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
+                                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog publishing has been started", "Timer", this.settings, LogSeverityEnum.Info);
                                     isPublishingCatalog = true;
                                     try
                                     {
                                         var summary = await this.PublishCatalog(cts).ToTimeoutAfter(scheduleDeadLine, cts);
                                         if (summary.Item1 == false)
                                         {
-                                            global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
+                                            Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publish Catalog stopped.", "Catalog", this.settings, LogSeverityEnum.Warning);
                                         }
                                     }
                                     finally
@@ -384,7 +384,7 @@ namespace VeldeNor.Client.Service
                                 {
                                     if (this.settings.GeneralSettings.LogSettings.LogType == LogTypeEnum.Verbose)
                                     {
-                                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", this.settings, LogSeverityEnum.Info);
+                                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Publishing is already in progress", "Catalog", this.settings, LogSeverityEnum.Info);
                                     }
                                 }
                             }
@@ -398,12 +398,12 @@ namespace VeldeNor.Client.Service
                 }
                 else
                 {
-                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Schedule disabled on settings", "ServiceVerbose", settings, LogSeverityEnum.Info);
+                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Schedule disabled on settings", "ServiceVerbose", settings, LogSeverityEnum.Info);
                 }
             }
             catch (Exception ex)
             {
-                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Exception:{ex.Message}/{ex.StackTrace}/{ex.InnerException}/{ex.Data}", "Timer", settings, LogSeverityEnum.Info);
+                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"Exception:{ex.Message}/{ex.StackTrace}/{ex.InnerException}/{ex.Data}", "Timer", settings, LogSeverityEnum.Info);
             }
         }
 
@@ -432,19 +432,19 @@ namespace VeldeNor.Client.Service
                 }
                 if (isNotBusy)
                 {
-                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog  Download Started", "Service", settings, LogSeverityEnum.Warning);
+                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog  Download Started", "Service", settings, LogSeverityEnum.Warning);
                     // The per-process timeout is in seconds, so 600 gives 00:10:00. It applies to
                     // the catalog download only.
                     var ts = new TimeSpan(0, 0, this.settings.ScheduleSettings.GetPerProcessTimeOutSecond);
-                    var resultDownloadCatalog = await global::Common.Common.Generics.Singleton<CatalogBusiness>.Instance.DownloadCatalog(null).ToTimeoutAfter(ts, new CancellationTokenSource(), ctsPub);
+                    var resultDownloadCatalog = await Singleton<CatalogBusiness>.Instance.DownloadCatalog(null).ToTimeoutAfter(ts, new CancellationTokenSource(), ctsPub);
 
                     // A failed or timed-out download is only logged. Publishing continues with
                     // whatever catalog is present.
                     if (resultDownloadCatalog.Item1 == false)
                     {
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"DownloadCatalog stopped. Per Process Timeout ={this.settings.ScheduleSettings.GetScheduleProcessTimeoutHour}", "Catalog", this.settings, LogSeverityEnum.Warning);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, $"DownloadCatalog stopped. Per Process Timeout ={this.settings.ScheduleSettings.GetScheduleProcessTimeoutHour}", "Catalog", this.settings, LogSeverityEnum.Warning);
                     }
-                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog  Download Completed", "Service", settings, LogSeverityEnum.Warning);
+                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Catalog  Download Completed", "Service", settings, LogSeverityEnum.Warning);
                 }
                 if (ctsPub.IsCancellationRequested)
                 {
@@ -452,11 +452,11 @@ namespace VeldeNor.Client.Service
                 }
                 if (willPublishUpdate)
                 {
-                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Update Publishing Started", "Service", settings, LogSeverityEnum.Warning);
+                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Update Publishing Started", "Service", settings, LogSeverityEnum.Warning);
                     // This step has no handler of its own. An exception here reaches the outer
                     // catch and skips the application, Intune and Defender steps.
-                    await global::Common.Common.Generics.Singleton<CatalogBusiness>.Instance.PublishCatalogV2();
-                    global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Update Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
+                    await Singleton<CatalogBusiness>.Instance.PublishCatalogV2();
+                    Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Update Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
                 }
 
                 if (ctsPub.IsCancellationRequested)
@@ -469,13 +469,13 @@ namespace VeldeNor.Client.Service
                     // failed, so one failing step does not stop the next one.
                     try
                     {
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Application Publishing Started", "Service", settings, LogSeverityEnum.Warning);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Application Publishing Started", "Service", settings, LogSeverityEnum.Warning);
                         await ApplicationClientUIBusiness.Instance(cmtraceLogTypeEnum: CMTraceLogTypeEnum.Catalog).PublishApplication();
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Application Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Application Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
                     }
                     catch (Exception ex)
                     {
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message + " ---- " + ex.StackTrace, "Service", settings, LogSeverityEnum.Error);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message + " ---- " + ex.StackTrace, "Service", settings, LogSeverityEnum.Error);
                         isSuccess = false;
                     }
                 }
@@ -489,23 +489,23 @@ namespace VeldeNor.Client.Service
                 {
                     try
                     {
-                        IntuneApplicationBusiness intuneBusiness = (new IntuneApplicationBusiness(cmtraceLogTypeEnum: CMTraceLogTypeEnum.IntuneApplication));
+                        IntuneApplicationBusiness intuneBusiness = new IntuneApplicationBusiness(cmtraceLogTypeEnum: CMTraceLogTypeEnum.IntuneApplication);
 
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Application Publishing Started", "Service", settings, LogSeverityEnum.Warning);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Application Publishing Started", "Service", settings, LogSeverityEnum.Warning);
                         await intuneBusiness.PublishApplication();
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Application Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Application Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
                         // The same instance is used for the second pass. Its log type is switched
                         // first so that the update pass, run with true, writes to the Intune
                         // update log.
                         intuneBusiness.cmtraceLogTypeEnum = CMTraceLogTypeEnum.IntuneUpdate;
 
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Update Publishing Started", "Service", settings, LogSeverityEnum.Warning);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Update Publishing Started", "Service", settings, LogSeverityEnum.Warning);
                         await intuneBusiness.PublishApplication(true);
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Update Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Intune Update Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
                     }
                     catch (Exception ex)
                     {
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message + " ---- " + ex.StackTrace, "Service", settings, LogSeverityEnum.Error);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message + " ---- " + ex.StackTrace, "Service", settings, LogSeverityEnum.Error);
                         isSuccess = false;
                     }
                 }
@@ -519,22 +519,22 @@ namespace VeldeNor.Client.Service
                 {
                     try
                     {
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Defender Publishing Started", "Service", settings, LogSeverityEnum.Warning);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Defender Publishing Started", "Service", settings, LogSeverityEnum.Warning);
                         // Defender is the only step that receives the token source, so it alone
                         // can be cancelled while it is running.
                         await DefenderClientUIBusiness.Instance(cmtraceLogTypeEnum: CMTraceLogTypeEnum.Defender).Publish(ctsPub);
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Defender Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Defender Publishing Completed", "Service", settings, LogSeverityEnum.Warning);
                     }
                     catch (Exception ex)
                     {
-                        global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message + " ---- " + ex.StackTrace, "Service/Defender", settings, LogSeverityEnum.Error);
+                        Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, ex.Message + " ---- " + ex.StackTrace, "Service/Defender", settings, LogSeverityEnum.Error);
                         isSuccess = false;
                     }
                 }
             }
             catch (Exception ex)
             {
-                global::Common.Common.Generics.Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Message = " + ex.Message + " StackTrace = " + ex.StackTrace, "Service", settings, LogSeverityEnum.Warning);
+                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "Message = " + ex.Message + " StackTrace = " + ex.StackTrace, "Service", settings, LogSeverityEnum.Warning);
                 isSuccess = false;
             }
 
@@ -546,10 +546,10 @@ namespace VeldeNor.Client.Service
             // This blocks on .Result to get the licence synchronously. If that call faults, the
             // exception is thrown before the try block in PublishCatalog, and so it escapes to the
             // caller.
-            var licenceType = global::Common.Common.Generics.Singleton<CommonShared>.Instance.LicenseType().Result;
+            var licenceType = Singleton<CommonShared>.Instance.LicenseType().Result;
 
             // This falls back to loading settings if they have not been read yet.
-            this.settings = this.settings ?? global::Common.Common.Generics.Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1;
+            this.settings = this.settings ?? Singleton<ClientSettingsHelper>.Instance.GetClientSettings().Item1;
             // Defender is off by default. Only the Advance and Enterprise licences turn it on, and
             // then only when the integration is enabled.
             willPublishDefender = false;

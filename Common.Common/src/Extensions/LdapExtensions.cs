@@ -80,7 +80,7 @@ namespace Common.Common.Extensions
 
             if (IsExistsProperty(sr, propertyName))
             {
-                result = sr.Properties[propertyName][0] ?? null;
+                result = sr.Properties[propertyName][0];
             }
 
             return result;
@@ -97,7 +97,7 @@ namespace Common.Common.Extensions
 
             if (IsExistsProperty(de, propertyName))
             {
-                result = de.Properties[propertyName][0] ?? null;
+                result = de.Properties[propertyName][0];
             }
 
             return result;

@@ -173,7 +173,7 @@ namespace Common.Common.Helpers
                 {
                     fileName = webResponse.ResponseUri.OriginalString.GetFileName();
                     if (fileName.IsNullOrEmpty() ||
-                        !(fileName.ToUpperEng().EndsWith(".MSI".ToUpperEng()) | fileName.ToUpperEng().EndsWith(".EXE".ToUpperEng())))
+                        !(fileName.ToUpperEng().EndsWith(".MSI") | fileName.ToUpperEng().EndsWith(".EXE")))
                     {
                         fileName = "unknownDownload";
                     }

@@ -35,7 +35,7 @@ namespace Common.Common.Helpers
             {
                 // Every failure, including a bind or network error, comes back as false plus the
                 // exception text instead of being thrown.
-                return await Task.FromResult((false, ex.Message.ToString()));
+                return await Task.FromResult((false, ex.Message));
             }
         }
 
@@ -49,7 +49,7 @@ namespace Common.Common.Helpers
             }
             catch (Exception ex)
             {
-                return await Task.FromResult((false, ex.Message.ToString()));
+                return await Task.FromResult((false, ex.Message));
             }
         }
 
@@ -72,7 +72,7 @@ namespace Common.Common.Helpers
             }
             catch (Exception ex)
             {
-                return await Task.FromResult((resultList, ex.Message.ToString()));
+                return await Task.FromResult((resultList, ex.Message));
             }
         }
 
@@ -93,7 +93,7 @@ namespace Common.Common.Helpers
             {
                 // Failure returns default(T), which is null for reference types, so callers must
                 // check the message.
-                return await Task.FromResult((default(T), ex.Message.ToString()));
+                return await Task.FromResult((default(T), ex.Message));
             }
         }
 
@@ -121,7 +121,7 @@ namespace Common.Common.Helpers
             {
                 // Groups mapped before a failure stay in the returned list alongside the error
                 // text.
-                return await Task.FromResult((resultList, ex.Message.ToString()));
+                return await Task.FromResult((resultList, ex.Message));
             }
         }
 
@@ -129,7 +129,7 @@ namespace Common.Common.Helpers
         /// Returns ContextOptions for PrincipalContext and AuthenticationTypes for DirectoryEntry,
         /// boxed as object; the caller casts it back to the matching enum.
         /// </summary>
-        private async Task<object> GetConnectionOptionsAsync<T>(global::Common.Common.Items.Ldap.ActiveDirectorySettingsItem activeDirectorySettingsItem)
+        private async Task<object> GetConnectionOptionsAsync<T>(ActiveDirectorySettingsItem activeDirectorySettingsItem)
         {
             try
             {
@@ -137,11 +137,11 @@ namespace Common.Common.Helpers
                 {
                     // With IsSecure the PrincipalContext uses SSL; otherwise it uses signing and
                     // sealing over Negotiate.
-                    return await Task.FromResult((ContextOptions)(activeDirectorySettingsItem.IsSecure ? ContextOptions.Negotiate | ContextOptions.SecureSocketLayer : ContextOptions.Negotiate | ContextOptions.Sealing | ContextOptions.Signing));
+                    return await Task.FromResult(activeDirectorySettingsItem.IsSecure ? ContextOptions.Negotiate | ContextOptions.SecureSocketLayer : ContextOptions.Negotiate | ContextOptions.Sealing | ContextOptions.Signing);
                 }
                 else if (typeof(T) == typeof(DirectoryEntry))
                 {
-                    return await Task.FromResult((AuthenticationTypes)(activeDirectorySettingsItem.IsSecure ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure));
+                    return await Task.FromResult(activeDirectorySettingsItem.IsSecure ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure);
                 }
             }
             catch

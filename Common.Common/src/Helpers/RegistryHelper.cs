@@ -2,12 +2,7 @@ using Common.Common.Generics;
 using System;
 using System.Text;
 
-using Registry = Microsoft.Win32.Registry;
-using RegistryHive = Microsoft.Win32.RegistryHive;
-using RegistryKey = Microsoft.Win32.RegistryKey;
-using RegistryValueKind = Microsoft.Win32.RegistryValueKind;
-using RegistryValueOptions = Microsoft.Win32.RegistryValueOptions;
-using RegistryView = Microsoft.Win32.RegistryView;
+using Microsoft.Win32;
 
 namespace Common.Common.Helpers
 {

@@ -133,24 +133,22 @@ namespace Common.Common.Helpers
 
         public DialogResult ConfirmYesNoCancel(string msg)
         {
-            var result = MessageBox.Show(msg, "Confirm", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-
-            return result;
+            return MessageBox.Show(msg, "Confirm", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
         }
 
         public void ShowError(string caption, string msg)
         {
-            var result = MessageBox.Show(msg, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(msg, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         public void ShowWarning(string caption, string msg)
         {
-            var result = MessageBox.Show(msg, caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(msg, caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         public void ShowInformation(string caption, string msg)
         {
-            var result = MessageBox.Show(msg, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(msg, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         /// <summary>

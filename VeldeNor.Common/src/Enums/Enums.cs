@@ -35,10 +35,7 @@ namespace VeldeNor.Common.Enums
         Standard = 4,
         Enterprise = 5
     }
-}
 
-namespace VeldeNor.Common.Enums
-{
     /// <summary>
     /// Which publishing step takes a catalog entry.
     /// </summary>

@@ -28,7 +28,7 @@ namespace VeldeNor.JalteNix
 
     public class RunnerToolBusiness
     {
-        private Core.Base.ILog log;
+        private ILog log;
         public RunnerToolBusiness()
         {
             log = new FileLogBusiness();
@@ -50,8 +50,7 @@ namespace VeldeNor.JalteNix
                 log.SetLog(sb.ToString());
                 return -1;
             }
-            var parameters = new AppInfoItem();
-            parameters = Singleton<JsonHelper>.Instance.DeserizalizeObject<AppInfoItem>(content);
+            var parameters = Singleton<JsonHelper>.Instance.DeserizalizeObject<AppInfoItem>(content);
 
             //İşleme başlamadan önce kontrol gerçekleştiriliyor
             Singleton<ProcessHelper>.Instance.CheckProcess(parameters);
@@ -218,7 +217,7 @@ namespace VeldeNor.JalteNix
             //SQLDisplayNameInclude ve SQLVersionInclude uygulama kurulurken bulunmayabiliyor.
 
             List<RegistryView> registryViewList = new List<RegistryView>();
-            if (Convert.ToBoolean(appInfoItem.Is64Bit))
+            if (appInfoItem.Is64Bit)
             {
                 registryViewList.Add(RegistryView.Registry64);
             }
