@@ -38,7 +38,7 @@ namespace VeldeNor.JalteNix.Core.Helpers
                                 StartInfo = new ProcessStartInfo
                                 {
                                     FileName = CoreConstant.UIToolName,
-                                    Arguments = string.Format("{0} \"{1}\"", Convert.ToInt32(ProcessConflictProcessTypeEnum.Confirm), Singleton<JsonHelper>.Instance.SerializeObject(appInfoItem).Replace("\"", "\\\"")),
+                                    Arguments = string.Format("{0} \"{1}\"", Convert.ToInt32(UIConfirmTypeEnum.ProcessKillConfirm), Singleton<JsonHelper>.Instance.SerializeObject(appInfoItem).Replace("\"", "\\\"")),
                                 }
                             })
                             {
