@@ -8,7 +8,7 @@ namespace Common.Common.Helpers
 {
     public class RegistryHelper : Singleton<RegistryHelper>
     {
-        #region 1) Registry Key
+        #region Registry Key
 
         /// <summary>
         /// adapter class to translate RegistryKey "Values" into a .reg
