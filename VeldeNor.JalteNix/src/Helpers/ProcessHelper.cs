@@ -19,14 +19,14 @@ namespace VeldeNor.JalteNix.Core.Helpers
             {
                
                 var processes = Process.GetProcesses();
-                if (appInfoItem.ProcessNameList.Any(y => processes.Any(x => x.ProcessName.ToLowerEng() == y.ToLowerEng())))
+                if (appInfoItem.ProcessNameList.Any(y => processes.Any(x => NameOf(x).ToLowerEng() == y.ToLowerEng())))
                 {
                     switch (appInfoItem.ProcessConflictProcessType)
                     {
                         case ProcessConflictProcessTypeEnum.Kill:
                             foreach (var process in processes)
                             {
-                                if (appInfoItem.ProcessNameList.Any(y => y.ToLowerEng() == process.ProcessName.ToLowerEng()))
+                                if (appInfoItem.ProcessNameList.Any(y => y.ToLowerEng() == NameOf(process).ToLowerEng()))
                                 {
                                     process.Kill();
                                 }
@@ -50,6 +50,22 @@ namespace VeldeNor.JalteNix.Core.Helpers
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// The process's name, or null when it has ended since it was listed: Mono reads the name only
+        /// when it is asked for.
+        /// </summary>
+        private static string NameOf(Process process)
+        {
+            try
+            {
+                return process.ProcessName;
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
         }
 
         //VeldeNor.E2PUI.exe process öldürülmeli
