@@ -67,6 +67,23 @@ namespace VeldeNor.Tests
             TestEnvironment.WaitFor(() => IntuneLog.Contains("Service is stopped"));
         }
 
+        [Fact]
+        public void NoLogLineIsLostWhileAViewerReadsTheLog()
+        {
+            TestEnvironment.ResetSettings();
+            var done = new ManualResetEventSlim();
+            var viewer = Task.Run(() =>
+            {
+                while (!done.IsSet)
+                    Assert.NotNull(IntuneLog);
+            });
+            for (var i = 0; i < 2000; i++)
+                Singleton<LogHelper>.Instance.ToCMLog(null, false, CMTraceLogTypeEnum.Intune, "line " + i, "Test", null, LogSeverityEnum.Info);
+            done.Set();
+            viewer.Wait();
+            Assert.Equal(2000, TestEnvironment.Count(IntuneLog, "]LOG]!>"));
+        }
+
         [Theory]
         [InlineData(ScheduleTypeEnum.Daily)]
         [InlineData(ScheduleTypeEnum.Weekly)]

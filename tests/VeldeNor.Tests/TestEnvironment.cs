@@ -112,7 +112,11 @@ namespace VeldeNor.Tests
         public static string Log(CMTraceLogTypeEnum logType)
         {
             var file = Path.Combine(InstallDir, "Logs", logType + ".log");
-            return File.Exists(file) ? File.ReadAllText(file) : string.Empty;
+            if (!File.Exists(file))
+                return string.Empty;
+            // Read as a log viewer reads, so that a program in this process can go on writing it.
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
         }
 
         public static int Count(string text, string part)

@@ -31,7 +31,10 @@ namespace VeldeNor.Common.Helpers
                 lock (_lockedObject)
                 {
                     Directory.CreateDirectory(LogPath);
-                    File.AppendAllText($"{logType}.log".ToAttachPath(LogPath), line + Environment.NewLine);
+                    // Shared for reading and writing, as a log viewer (CMTrace) reads it: under Mono a reader
+                    // that holds the file open would otherwise make the line fail to be written.
+                    using (var writer = new StreamWriter(new FileStream($"{logType}.log".ToAttachPath(LogPath), FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                        writer.WriteLine(line);
                 }
             }
             catch
