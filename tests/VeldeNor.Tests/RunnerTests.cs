@@ -160,6 +160,21 @@ namespace VeldeNor.Tests
         }
 
         [Fact]
+        public void ProcessesEndingWhileTheRunnerLooksForConflictsArePassedOver()
+        {
+            var churn = TestEnvironment.Start("sh", "-c \"for i in $(seq 300); do /bin/true; done\"");
+            try
+            {
+                while (!churn.HasExited)
+                    Assert.True(Singleton<ProcessHelper>.Instance.CheckProcess(App()));
+            }
+            finally
+            {
+                TestEnvironment.Stop(churn);
+            }
+        }
+
+        [Fact]
         public void InvalidItemOrEmptyConfigIsLoggedAndFails()
         {
             var config = Path.Combine(Work, "app.json");
